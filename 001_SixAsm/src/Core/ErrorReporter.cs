@@ -1,0 +1,25 @@
+namespace SixAsm.Core;
+
+/// <summary>
+/// Collects and manages assembler diagnostics.
+/// </summary>
+public sealed class ErrorReporter
+{
+    public IReadOnlyList<AssemblerError> Errors => _errors;
+    /// <summary>
+    /// Counts Error and Fatal, since the comparison relies on the enum ordering Info &lt; Warning
+    /// &lt; Error &lt; Fatal.
+    /// </summary>
+    public int ErrorCount => _errors.Count(e => e.Severity >= ErrorSeverity.Error);
+    public bool HasErrors => ErrorCount > 0;
+    public bool HasFatalError => _errors.Any(e => e.Severity == ErrorSeverity.Fatal);
+
+    private readonly List<AssemblerError> _errors = new();
+
+    public void Add(AssemblerError error) => _errors.Add(error);
+    /// <summary>
+    /// Keeps info and warning entries, so Errors may stay non-empty after clearing while HasErrors
+    /// becomes false.
+    /// </summary>
+    public void ClearErrors() => _errors.RemoveAll(e => e.Severity >= ErrorSeverity.Error);
+}
