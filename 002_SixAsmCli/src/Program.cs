@@ -112,9 +112,9 @@ internal static class Program
                 {
                     OutputFormat.Binary => ".prg",
                     OutputFormat.IntelHex => ".hex",
-                    OutputFormat.MotorolaSRec => ".s19",
-                    OutputFormat.Disk => ".d64",
-                    OutputFormat.Cartridge => ".crt",
+                    OutputFormat.SRecord => ".s19",
+                    OutputFormat.D64 => ".d64",
+                    OutputFormat.Crt => ".crt",
                     _ => ".prg"
                 };
                 outputFile = Path.ChangeExtension(cliOptions.InputFile, ext);
@@ -315,9 +315,9 @@ internal static class Program
                             {
                                 "bin" or "binary" => OutputFormat.Binary,
                                 "hex" or "ihex" or "intel" => OutputFormat.IntelHex,
-                                "s19" or "srec" or "motorola" => OutputFormat.MotorolaSRec,
-                                "d64" or "disk" => OutputFormat.Disk,
-                                "crt" or "cart" or "cartridge" => OutputFormat.Cartridge,
+                                "s19" or "srec" or "motorola" => OutputFormat.SRecord,
+                                "d64" or "disk" => OutputFormat.D64,
+                                "crt" or "cart" or "cartridge" => OutputFormat.Crt,
                                 _ => throw new ArgumentException($"Unknown format: {args[i]}")
                             };
                         }
@@ -499,7 +499,7 @@ internal static class Program
         if (result.Symbols != null)
         {
             // Labels (code addresses)
-            var allSymbols = result.Symbols.GetAllSymbols().Where(s => s.Type != SixAsm.Symbols.SymbolType.BuiltIn && s.Type != SixAsm.Symbols.SymbolType.Scope)
+            var allSymbols = result.Symbols.GetAllSymbols().Where(s => s.Type != SixAsm.Symbols.SymbolType.PlatformConstant && s.Type != SixAsm.Symbols.SymbolType.Scope)
                 .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
@@ -553,7 +553,7 @@ internal static class Program
                 SixAsm.Analysis.OptCategory.IllegalOpcode => "Illegal opcode substitutions",
                 SixAsm.Analysis.OptCategory.RedundantLoad => "Redundant loads",
                 SixAsm.Analysis.OptCategory.RedundantStore => "Redundant stores",
-                SixAsm.Analysis.OptCategory.RedundantOperation => "Redundant transfers / duplicate flags",
+                SixAsm.Analysis.OptCategory.RedundantTransfer => "Redundant transfers / duplicate flags",
                 _ => group.Key.ToString()
             };
 
@@ -818,7 +818,7 @@ internal static class Program
         if (result.Symbols != null)
         {
             var allSymbols = result.Symbols.GetAllSymbols()
-                .Where(s => s.Type != SixAsm.Symbols.SymbolType.BuiltIn && s.Type != SixAsm.Symbols.SymbolType.Scope)
+                .Where(s => s.Type != SixAsm.Symbols.SymbolType.PlatformConstant && s.Type != SixAsm.Symbols.SymbolType.Scope)
                 .ToList();
 
             if (allSymbols.Count > 0)
@@ -873,7 +873,7 @@ internal static class Program
         if (result.Symbols != null)
         {
             var allSyms = result.Symbols.GetAllSymbols()
-                .Where(s => s.Type != SixAsm.Symbols.SymbolType.BuiltIn && s.Type != SixAsm.Symbols.SymbolType.Scope)
+                .Where(s => s.Type != SixAsm.Symbols.SymbolType.PlatformConstant && s.Type != SixAsm.Symbols.SymbolType.Scope)
                 .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 

@@ -204,7 +204,7 @@ public sealed class Lexer
         if (Current == '"')
         {
             Advance();
-            return new Token(TokenType.StringLiteral, _source[(start - 1).._position],
+            return new Token(TokenType.String, _source[(start - 1).._position],
                 _line, _tokenStartColumn, 0, sb.ToString());
         }
 
@@ -248,7 +248,7 @@ public sealed class Lexer
         if (Current == '\'')
         {
             Advance();
-            return new Token(TokenType.CharLiteral, _source[start.._position],
+            return new Token(TokenType.Character, _source[start.._position],
                 _line, _tokenStartColumn, c, c.ToString());
         }
 

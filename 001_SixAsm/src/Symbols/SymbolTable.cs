@@ -28,7 +28,7 @@ public sealed class Symbol
     /// <summary>
     /// List of (file, line) references to this symbol.
     /// </summary>
-    public List<(string? file, int line)> References { get; } = new();
+    public List<(string? File, int Line)> References { get; } = new();
 
     /// <summary>
     /// The value can be changed later through SetValue, which also clears the Unknown flag.

@@ -26,5 +26,8 @@ public enum SymbolType
     Expression,
 
     /// <summary>Platform-provided constant.</summary>
-    PlatformConstant
+    PlatformConstant,
+
+    /// <summary>Named scope (zone, subroutine or struct namespace).</summary>
+    Scope
 }
