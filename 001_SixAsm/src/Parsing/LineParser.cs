@@ -297,9 +297,17 @@ public sealed class LineParser
         var start = _position;
         while (!Current.IsEndOfLine && !Check(TokenType.Comment))
             Advance();
-        // Token texts are joined with no separator, so spacing inside the operand is lost. For
-        // example "LDA", "#", "1" become "LDA#1" and "1", "+", "2" become "1+2".
-        return string.Join("", _tokens.Skip(start).Take(_position - start).Select(t => t.Text));
+        // Token texts are joined with one space where the source had whitespace between two
+        // tokens, so "addb a, b" and "10 % 3" keep their spacing while "#<label" stays as written.
+        var sb = new System.Text.StringBuilder();
+        for (int i = start; i < _position; i++)
+        {
+            // A token that starts past the end of the previous one was separated by whitespace.
+            if (i > start && _tokens[i].Column > _tokens[i - 1].Column + _tokens[i - 1].Text.Length)
+                sb.Append(' ');
+            sb.Append(_tokens[i].Text);
+        }
+        return sb.ToString();
     }
 
     /// <summary>
@@ -309,13 +317,7 @@ public sealed class LineParser
     {
         // This gives the same result as ConsumeRest; both stop before a trailing comment so that
         // Parse can record the comment afterwards.
-        var parts = new List<string>();
-        while (!Current.IsEndOfLine && !Check(TokenType.Comment))
-        {
-            parts.Add(Current.Text);
-            Advance();
-        }
-        return string.Join("", parts);
+        return ConsumeRest();
     }
 
     /// <summary>
@@ -329,6 +331,9 @@ public sealed class LineParser
             return OperandResult.Implied;
 
         raw = raw.Trim();
+        // Whitespace around an index comma or inside the parentheses of an indirect operand is
+        // dropped, so "($20), y" and "$20 , x" read as "($20),y" and "$20,x".
+        raw = System.Text.RegularExpressions.Regex.Replace(raw, @"\s*,\s*|(?<=\()\s+|\s+(?=\))", m => m.Value.Trim());
 
         // Accumulator addressing (for ASL A, INC A, etc.)
         if (raw.Equals("A", StringComparison.OrdinalIgnoreCase))
