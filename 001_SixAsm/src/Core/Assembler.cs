@@ -496,6 +496,7 @@ public sealed class Assembler
             _currentSegment = null;
             _ifStack.Clear();
             _symbols.ClearBraceStack();
+            _symbols.CurrentScope = null;
             _lists.Clear();
             // The anonymous-scope counter stack must never be empty; one root entry is restored
             // here.
@@ -1141,6 +1142,8 @@ public sealed class Assembler
         // has been emitted since the label.
         _pendingScopeLabelPc = _pc;
         DefineLabelAt(name, _pc, line);
+        // A global label opens the scope of the local (.x / @x) labels that follow it.
+        if (!SymbolTable.IsLocalName(name)) _symbols.CurrentScope = name;
     }
 
     /// <summary>
@@ -1399,9 +1402,14 @@ public sealed class Assembler
                 return AddressingMode.ZeroPageY;
         }
 
-        // Absolute -> could be relative (for branch-like look)
-        if (requested == AddressingMode.Absolute && instr.SupportsMode(AddressingMode.Relative))
+        // Absolute or zero page -> could be relative (for branch-like look)
+        if ((requested == AddressingMode.Absolute || requested == AddressingMode.ZeroPage) &&
+            instr.SupportsMode(AddressingMode.Relative))
             return AddressingMode.Relative;
+
+        // (zp) -> (abs) for instructions without zero-page indirect, such as JMP ($00FB)
+        if (requested == AddressingMode.ZeroPageIndirect && instr.SupportsMode(AddressingMode.Indirect))
+            return AddressingMode.Indirect;
 
         return requested;
     }

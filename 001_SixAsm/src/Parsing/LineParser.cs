@@ -388,7 +388,9 @@ public sealed class LineParser
     {
         // (expr,X) — indirect indexed, X
         // (expr),Y — indirect, Y
-        var inner = raw.TrimStart('(');
+        // Only the '(' that opens the indirection is removed, so "((2+3)*2),y" keeps its inner
+        // parentheses.
+        var inner = raw[1..];
 
         // ",X)" is checked before the plain ")" case; otherwise "(zp,X)" would be taken as simple
         // indirect with ",X" inside the expression.

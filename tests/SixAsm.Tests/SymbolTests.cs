@@ -1,0 +1,17 @@
+using Xunit;
+
+namespace SixAsm.Tests;
+
+/// <summary>
+/// Labels, local labels and their scopes.
+/// </summary>
+public class SymbolTests
+{
+    [Fact]
+    public void LocalLabelsBelongToTheLastGlobalLabel()
+    {
+        var hex = Asm.Hex("* = $1000\nfirst:  ldx #3\n.loop:  dex\n        bne .loop\nsecond: ldy #3\n.loop:  dey\n        bne .loop\n        jmp first\n");
+
+        Assert.Equal("A2 03 CA D0 FD A0 03 88 D0 FD 4C 00 10", hex);
+    }
+}
