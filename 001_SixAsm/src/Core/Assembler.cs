@@ -90,6 +90,9 @@ public sealed class Assembler
     /// <summary>Label from a "label: .equ value" construct; StatementExecutor reads and clears it.</summary>
     internal string? PendingEquLabel { get; set; }
 
+    /// <summary>The file whose line is being assembled ("" for source text).</summary>
+    internal string CurrentFile => _currentFile;
+
     /// <summary>Brace scope: a .for_each / while / if / macro body owns its symbols,
     /// so defines made inside it go to the innermost scope and are discarded when the body
     /// ends.</summary>
@@ -482,6 +485,11 @@ public sealed class Assembler
         _sourceLines.Clear();
         _sourceLines.AddRange(StripBlockComments(source).Split('\n'));
 
+        // Directives change these options (.cmap, !initmem, .opt/.noopt); every pass starts again
+        // from the values the caller passed in.
+        var (initialMap, initialFill, initialOpt) =
+            (_options.CharacterMap?.ToArray(), _options.FillByte, _options.OptimizationEnabled);
+
         // Multi-pass assembly
         _pass = 1;
         while (_pass <= _options.MaxPasses)
@@ -503,6 +511,15 @@ public sealed class Assembler
             _anonStack.Clear();
             _anonStack.Add(0);
             _virtualMode = false;
+            _options.CharacterMap = initialMap?.ToArray();
+            _options.FillByte = initialFill;
+            _options.OptimizationEnabled = initialOpt;
+            _bankConfig = null;
+            _rasterBudget = null;
+            _cycleCountingActive = false;
+            _cycleBlockTotal = 0;
+            ClearAlignLimit();
+            _viceCommands.Clear();
             _pendingScopeLabel = null;
             _assemblyEnabled = true;
             _stopAssembly = false;
@@ -810,10 +827,11 @@ public sealed class Assembler
         if (parsed.HasLabel)
         {
             // The label is handed to the directive through PendingEquLabel, which reads and clears
-            // it, instead of defining a PC label.
+            // it, instead of defining a PC label. Inside a false .if no directive runs to consume
+            // it, so it is not set there.
             if (isEqu || isMacroDef || isStructDef)
             {
-                PendingEquLabel = parsed.Label;
+                if (AssemblyEnabled) PendingEquLabel = parsed.Label;
             }
             else HandleLabel(parsed.Label, lineNumber);
         }
@@ -1180,8 +1198,9 @@ public sealed class Assembler
                     existing.SetValue(pc);
                 }
             }
-            else if (_pass == 1)
+            else if (existing.DefinedInFile != _currentFile || existing.DefinedAtLine != line)
             {
+                // A constant, variable or platform constant of the same name, defined elsewhere.
                 ReportError(ErrorCode.LabelRedefined,
                     "Label already defined: " + name, line);
             }

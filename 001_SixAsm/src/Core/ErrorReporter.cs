@@ -18,8 +18,7 @@ public sealed class ErrorReporter
 
     public void Add(AssemblerError error) => _errors.Add(error);
     /// <summary>
-    /// Keeps info and warning entries, so Errors may stay non-empty after clearing while HasErrors
-    /// becomes false.
+    /// Clears every diagnostic, warnings and info included, so a new pass reports each one once.
     /// </summary>
-    public void ClearErrors() => _errors.RemoveAll(e => e.Severity >= ErrorSeverity.Error);
+    public void ClearErrors() => _errors.Clear();
 }

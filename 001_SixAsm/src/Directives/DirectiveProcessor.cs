@@ -341,10 +341,10 @@ public sealed class DirectiveProcessor
         long? addr = EvaluateExpression(exprStr);
         if (addr.HasValue)
         {
-            // The backward-origin warning appears only in pass 1, so later passes do not repeat
-            // it, and never for a virtual origin. Virtual blocks may legitimately overlap code
-            // that was already placed.
-            if (addr.Value < _assembler.PC && _assembler.Pass == 1 && !enterVirtual)
+            // The backward-origin warning is raised on every pass, as each pass starts with no
+            // diagnostics, and never for a virtual origin. Virtual blocks may legitimately overlap
+            // code that was already placed.
+            if (addr.Value < _assembler.PC && !enterVirtual)
                 _assembler.ReportWarning(ErrorCode.OriginReversed,
                     $"Origin moved backwards from ${_assembler.PC:X4} to ${addr.Value:X4}", line);
             // Any pending alignment limit belongs to the old location, so it is cleared once the
@@ -1014,8 +1014,10 @@ public sealed class DirectiveProcessor
         if (!allowRedef)
         {
             var existing = _assembler.Symbols.Lookup(name);
-            // Pass 1 only: a resolved constant of the same name is a redefinition
-            if (existing is not null && !existing.IsUnknown && existing.Type == SymbolType.Constant && _assembler.Pass == 1)
+            // A resolved constant of the same name defined at another site is a redefinition; the
+            // same site is this line again on a later pass.
+            if (existing is not null && !existing.IsUnknown && existing.Type == SymbolType.Constant &&
+                (existing.DefinedInFile != _assembler.CurrentFile || existing.DefinedAtLine != line))
             {
                 _assembler.ReportError(ErrorCode.LabelRedefined, "Constant already defined: " + name, line);
                 return;
@@ -1024,14 +1026,14 @@ public sealed class DirectiveProcessor
 
         long? val = EvaluateExpression(expr);
         if (val.HasValue)
-            _assembler.Symbols.Define(name, SymbolType.Constant, val.Value, SymbolFlags.None, null, line);
+            _assembler.Symbols.Define(name, SymbolType.Constant, val.Value, SymbolFlags.None, _assembler.CurrentFile, line);
         else if (_assembler.Symbols.Lookup(name) is { } existingSym)
             // Operand is a forward reference: mark the symbol Unknown rather than
             // overwriting its value.
             existingSym.MarkUnknown();
         else
             // First definition and the operand is unresolvable right now: define as Unknown.
-            _assembler.Symbols.Define(name, SymbolType.Constant, 0, SymbolFlags.Unknown, null, line);
+            _assembler.Symbols.Define(name, SymbolType.Constant, 0, SymbolFlags.Unknown, _assembler.CurrentFile, line);
     }
 
     private void ProcessProcessor(string operand, int line)

@@ -233,8 +233,8 @@ public sealed class MacroProcessor
 	}
 
 	/// <summary>
-	/// Resets per-pass state (invocation counter, expansion stack) between assembly passes.
-	/// Registered macros are kept as they are pure definitions.
+	/// Resets per-pass state (invocation counter, expansion stack, a capture left open) between
+	/// assembly passes. Registered macros are kept as they are pure definitions.
 	/// </summary>
 	public void ResetForNewPass()
 	{
@@ -242,6 +242,10 @@ public sealed class MacroProcessor
 		// earlier passes resolve to the same names.
 		_expansionStack.Clear();
 		_invocationCounter = 0;
+		_capturing = false;
+		_capturingName = null;
+		_capturingBody = null;
+		_nestingLevel = 0;
 	}
 
 	/// <summary>
