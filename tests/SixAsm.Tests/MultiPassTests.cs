@@ -65,4 +65,17 @@ public class MultiPassTests
 
         Assert.Equal("Unknown instruction: foo\nUnterminated macro definition 'open' (missing .endm)", errors);
     }
+
+    [Fact]
+    public void ForwardEquatesResolve()
+    {
+        Assert.Equal("04 10 A9 04 60", Asm.Hex("* = $1000\n        .word val\n        lda #<val\nval = L\nL:      rts\n"));
+        Assert.Equal("A5 10", Asm.Hex("* = $1000\n        lda v1\nv1 = v2-1\nv2 = v3-1\nv3 = $12\n"));
+    }
+
+    [Fact]
+    public void EquateUsedBeforeCodeShrinksToZeroPageIsNotStale()
+    {
+        Assert.Equal("04 10 A5 12 60", Asm.Hex("* = $1000\n        .word val\n        lda zp\nval = L\nL:      rts\nzp = $12\n"));
+    }
 }

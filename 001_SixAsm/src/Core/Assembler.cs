@@ -1177,12 +1177,10 @@ public sealed class Assembler
         {
             if (existing.IsUnknown)
             {
-                // Forward reference now resolved
-                if (existing.Value != pc)
-                {
-                    Verbose($"Line {line}: Label '{name}' forward ref resolved ${existing.Value:X4} -> ${pc:X4}");
-                    _phaseErrors = true;
-                }
+                // Forward reference now resolved: the reads before it were unresolved, so another
+                // pass is needed whatever value the placeholder held.
+                Verbose($"Line {line}: Label '{name}' forward ref resolved -> ${pc:X4}");
+                _phaseErrors = true;
                 _symbols.Define(name, SymbolType.Label, pc, SymbolFlags.None, _currentFile, line);
             }
             else if (existing.Type == SymbolType.Label)
@@ -1600,7 +1598,8 @@ public sealed class Assembler
         if (symbol != null)
         {
             symbol.MarkReferenced(_currentFile, _currentLine + 1);
-            return symbol.Value;
+            // A placeholder (or an equate whose operand is unresolved) has no value yet.
+            return symbol.IsUnknown ? null : symbol.Value;
         }
 
         Verbose($"Line {_currentLine + 1}: Forward reference to '{name}'");
@@ -1609,6 +1608,24 @@ public sealed class Assembler
         _symbols.Define(name, SymbolType.Label, 0L, SymbolFlags.Unknown, null, 0);
         if (_pass == 1) _phaseErrors = true;
         return null;
+    }
+
+    /// <summary>
+    /// Define an equate or named constant at the current site. Resolving a symbol that was read
+    /// while unknown, or giving the same definition a new value on a later pass, means earlier
+    /// reads in this pass used a stale value, so another pass is run. A mutable variable may
+    /// change its value at the same site (inside a loop) without that.
+    /// </summary>
+    internal void DefineConstant(string name, long value, int line, bool mutable = false)
+    {
+        var existing = _symbols.LookupCurrentScope(name);
+        if (existing != null && (existing.IsUnknown || (!mutable && existing.Value != value &&
+            existing.DefinedInFile == _currentFile && existing.DefinedAtLine == line)))
+        {
+            Verbose($"Line {line}: '{name}' resolved or changed -> ${value:X4}");
+            _phaseErrors = true;
+        }
+        _symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line);
     }
 
     /// <summary>Diagnostic position of an earlier definition (.include file-aware).</summary>

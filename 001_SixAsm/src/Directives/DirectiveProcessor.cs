@@ -957,7 +957,7 @@ public sealed class DirectiveProcessor
         if (_assembler.PendingEquLabel is not null)
         {
             if (val.HasValue)
-                _assembler.Symbols.Define(_assembler.PendingEquLabel, SymbolType.Constant, val.Value, SymbolFlags.None, null, line);
+                _assembler.DefineConstant(_assembler.PendingEquLabel, val.Value, line);
             else
                 // Operand unresolvable in this pass (forward reference): mark an existing
                 // symbol of that name as Unknown.
@@ -1026,7 +1026,7 @@ public sealed class DirectiveProcessor
 
         long? val = EvaluateExpression(expr);
         if (val.HasValue)
-            _assembler.Symbols.Define(name, SymbolType.Constant, val.Value, SymbolFlags.None, _assembler.CurrentFile, line);
+            _assembler.DefineConstant(name, val.Value, line, mutable: allowRedef);
         else if (_assembler.Symbols.Lookup(name) is { } existingSym)
             // Operand is a forward reference: mark the symbol Unknown rather than
             // overwriting its value.
