@@ -61,6 +61,7 @@ public sealed class Assembler
     private long _forStep;
     private bool _forConditionIsLessThan;
     private int _forNesting;
+    private int _forLine;
 
     // Listing tracking
     private readonly List<ListingEntry> _listing = new();
@@ -228,14 +229,37 @@ public sealed class Assembler
         // Nested list access: outer.get(i) yields the shared inner list, so
         // chained access (g.get(r).get(c)) works and mutations reflect back.
         var gm = System.Text.RegularExpressions.Regex.Match(expr,
-            @"^([A-Za-z_]\w*)\.get\s*\((.*)\)$");
+            @"^([A-Za-z_]\w*)\.get\s*\(");
         if (gm.Success && _lists.TryGetValue(gm.Groups[1].Value, out var holder))
         {
-            long gi = EvalListIndex(gm.Groups[2].Value);
-            if (gi >= 0 && gi < holder.Count && holder[(int)gi] is List<object> inner)
+            var (element, end, _, _) = WalkListChain(holder, "get", expr, gm.Length - 1);
+            if (end == expr.Length - 1 && element is List<object> inner)
                 return inner;
         }
         return null;
+    }
+
+    /// <summary>
+    /// Applies the accessor (get or size) whose '(' is at open to the list, and follows further
+    /// .get(i) / .size() steps while the element reached is a nested list. Returns the element
+    /// (null when an index is out of range), the index of the last ')' (-1 if unmatched), and the
+    /// list and index of the last step.
+    /// </summary>
+    private (object? Element, int End, List<object> List, long Index) WalkListChain(
+        List<object> list, string accessor, string text, int open)
+    {
+        while (true)
+        {
+            int close = MatchParen(text, open);
+            if (close < 0) return (null, -1, list, 0);
+            long idx = accessor == "size" ? 0 : EvalListIndex(text.Substring(open + 1, close - open - 1));
+            object? element = accessor == "size" ? (long)list.Count
+                : idx >= 0 && idx < list.Count ? list[(int)idx] : null;
+            var next = System.Text.RegularExpressions.Regex.Match(text[(close + 1)..], @"^\.(get|size)\s*\(",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (element is not List<object> inner || !next.Success) return (element, close, list, idx);
+            (list, accessor, open) = (inner, next.Groups[1].Value.ToLowerInvariant(), close + next.Length);
+        }
     }
 
     private List<object> BuildList(string expr)
@@ -330,35 +354,29 @@ public sealed class Assembler
                 // A name.get or name.size that is not followed by '(' is left as plain text, as it
                 // may be an ordinary dotted symbol.
                 if (pos >= val.Length || val[pos] != '(') continue;
-                int close = MatchParen(val, pos); if (close < 0) continue;
+                // A chain such as g.get(r).get(c) walks into nested lists.
+                var (element, close, last, idx) = WalkListChain(lst, accessor, val, pos);
+                if (close < 0) continue;
                 long resolved;
-                if (accessor == "size")
+                if (element is null)
                 {
-                    resolved = lst.Count;
+                    ReportError(ErrorCode.ValueOutOfRange,
+                        $"{m.Groups[1].Value}.get({idx}) out of range (size {last.Count})");
+                    // An out-of-range index is reported and yields 0, so the expression can
+                    // still evaluate and assembly carries on.
+                    resolved = 0;
                 }
                 else
                 {
-                    long idx = EvalListIndex(val.Substring(pos + 1, close - pos - 1));
-                    if (idx < 0 || idx >= lst.Count)
+                    // An element added from another list is stored as that List<object>, so
+                    // only long elements can be substituted into a numeric expression.
+                    if (element is not long v)
                     {
                         ReportError(ErrorCode.ValueOutOfRange,
-                            $"{m.Groups[1].Value}.get({idx}) out of range (size {lst.Count})");
-                        // An out-of-range index is reported and yields 0, so the expression can
-                        // still evaluate and assembly carries on.
+                            $"{m.Groups[1].Value}.get({idx}) is a list, not a value");
                         resolved = 0;
                     }
-                    else
-                    {
-                        // An element added from another list is stored as that List<object>, so
-                        // only long elements can be substituted into a numeric expression.
-                        if (lst[(int)idx] is not long v)
-                        {
-                            ReportError(ErrorCode.ValueOutOfRange,
-                                $"{m.Groups[1].Value}.get({idx}) is a list, not a value");
-                            resolved = 0;
-                        }
-                        else resolved = v;
-                    }
+                    else resolved = v;
                 }
                 val = val.Substring(0, m.Index) + resolved + val.Substring(close + 1);
                 replaced = true;
@@ -780,7 +798,7 @@ public sealed class Assembler
                 }
                 // Only the outermost terminator runs the loop. The inner loops are replayed as
                 // body lines and captured again on each iteration.
-                ExecuteForLoop(lineNumber);
+                ExecuteForLoop(_forLine);
                 return;
             }
             _forBody!.Add(line);
@@ -854,7 +872,12 @@ public sealed class Assembler
             // Check if it's a directive
             else if (parsed.IsDirective || IsDirective(parsed.Mnemonic))
             {
-                _directives.Process(parsed.Mnemonic, parsed.RawOperand, lineNumber);
+                // The parser cuts the comment off the operand; .break takes it back as the
+                // comment of its VICE command.
+                var operand = parsed.Comment != null && parsed.Mnemonic.TrimStart('.').Equals("BREAK", StringComparison.OrdinalIgnoreCase)
+                    ? parsed.RawOperand + " ;" + parsed.Comment.TrimStart(';', '/')
+                    : parsed.RawOperand;
+                _directives.Process(parsed.Mnemonic, operand, lineNumber);
             }
             // Check if it's an instruction
             else
@@ -981,7 +1004,8 @@ public sealed class Assembler
             if (_errors.HasFatalError || _stopAssembly) break;
         }
 
-        // Restore state
+        // Restore state; the .include row itself carries no cycles of the included lines.
+        _lastInstructionCycles = null;
         _activeIncludes.Remove(fullPath);
         _includeStack.Pop();
         _currentFile = savedFile;
@@ -1071,6 +1095,7 @@ public sealed class Assembler
         _forStep = step;
         _forConditionIsLessThan = isLessThan;
         _forNesting = 0;
+        _forLine = line;
     }
 
     /// <summary>
@@ -1135,6 +1160,9 @@ public sealed class Assembler
 
         _forBody = null;
         _forVarName = null;
+        // The ENDFOR line's own listing row holds no bytes or cycles of the body.
+        _lineStartPc = _pc;
+        _lastInstructionCycles = null;
     }
 
     private void RecordCycles(int cycles)

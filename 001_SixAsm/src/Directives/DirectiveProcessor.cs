@@ -226,12 +226,12 @@ public sealed class DirectiveProcessor
             ["!TEXT"] = ProcessAscii, ["!TX"] = ProcessAscii, ["!RAW"] = ProcessAscii,
             ["!PET"] = ProcessPet,
             ["!SCR"] = ProcessScreenText,
-            ["!SCRXOR"] = ProcessScreenText,
+            ["!SCRXOR"] = ProcessXScreenText,
             ["!SOURCE"] = ProcessInclude, ["!SRC"] = ProcessInclude,
             ["!BINARY"] = ProcessIncbin, ["!BIN"] = ProcessIncbin,
             ["!TO"] = (_, _) => { },
             ["!ZONE"] = ProcessScope, ["!ZN"] = ProcessScope,
-            ["!SET"] = ProcessSet,
+            ["!SET"] = ProcessVar,
             ["!IF"] = ProcessIf,
             ["!IFDEF"] = ProcessIfDef,
             ["!IFNDEF"] = ProcessIfNDef,
@@ -624,24 +624,29 @@ public sealed class DirectiveProcessor
             return;
         }
 
-        string trimmed = operand.Trim();
-
-        if (trimmed.StartsWith('"') && trimmed.EndsWith('"'))
+        // Each item of the list is a string, converted as the directive converts strings, or a
+        // value, emitted as a byte: "AB",0 gives the two characters, then a zero.
+        foreach (var part in SplitOperands(operand))
         {
-            string str = ParseString(trimmed);
-            foreach (char c in str)
-                _assembler.Emit((byte)(EncodeStringChar(c, toPetscii) ^ xorKey));
-            return;
-        }
+            string trimmed = part.Trim();
 
-        // Non-string operand (byte list, macro arg, etc.) — delegate to ProcessByte with transform.
-        if (xorKey != 0)
-        {
-            EmitTransformedByteList(operand, line, highBit: false, xorKey);
-            return;
-        }
+            if (trimmed.StartsWith('"') && trimmed.EndsWith('"'))
+            {
+                string str = ParseString(trimmed);
+                foreach (char c in str)
+                    _assembler.Emit((byte)(EncodeStringChar(c, toPetscii) ^ xorKey));
+                continue;
+            }
 
-        ProcessByte(operand, line);
+            // Non-string item (value, macro arg, etc.) — delegate to ProcessByte with transform.
+            if (xorKey != 0)
+            {
+                EmitTransformedByteList(trimmed, line, highBit: false, xorKey);
+                continue;
+            }
+
+            ProcessByte(trimmed, line);
+        }
     }
 
     private byte EncodeStringChar(char c, bool toPetscii)
@@ -684,37 +689,41 @@ public sealed class DirectiveProcessor
             return;
         }
 
-        string trimmed = operand.Trim();
-
-        if (trimmed.StartsWith('"') && trimmed.EndsWith('"'))
+        // Each item of the list is a string or a value, as in EmitString.
+        foreach (var part in SplitOperands(operand))
         {
-            string str = ParseString(trimmed);
-            foreach (char ch in str)
+            string trimmed = part.Trim();
+
+            if (trimmed.StartsWith('"') && trimmed.EndsWith('"'))
             {
-                byte value = (byte)ch;
-                // In PETSCII mode only printable 32..127 goes through PETSCII then screen-code
-                // conversion. Other byte values, including {name} control codes, are emitted as
-                // they are.
-                byte raw = petscii
-                    ? (value >= 32 && value <= 127 ? PetsciiToScreenCode(CharToPetscii((char)value)) : value)
-                    : AsciiToScreenCode(value);
-                // Setting the high bit selects the reverse-video form of the screen code. XOR is
-                // applied last, after reverse video.
-                if (highBit) raw |= 0x80;
-                _assembler.Emit((byte)(raw ^ xorKey));
+                string str = ParseString(trimmed);
+                foreach (char ch in str)
+                {
+                    byte value = (byte)ch;
+                    // In PETSCII mode only printable 32..127 goes through PETSCII then screen-code
+                    // conversion. Other byte values, including {name} control codes, are emitted as
+                    // they are.
+                    byte raw = petscii
+                        ? (value >= 32 && value <= 127 ? PetsciiToScreenCode(CharToPetscii((char)value)) : value)
+                        : AsciiToScreenCode(value);
+                    // Setting the high bit selects the reverse-video form of the screen code. XOR is
+                    // applied last, after reverse video.
+                    if (highBit) raw |= 0x80;
+                    _assembler.Emit((byte)(raw ^ xorKey));
+                }
+                continue;
             }
-            return;
-        }
 
-        // A plain list without reverse or XOR is sent to ProcessByte unchanged, keeping its range
-        // warning and its handling of embedded strings.
-        if (highBit || xorKey != 0)
-        {
-            EmitTransformedByteList(operand, line, highBit, xorKey);
-            return;
-        }
+            // A plain value without reverse or XOR is sent to ProcessByte unchanged, keeping its range
+            // warning.
+            if (highBit || xorKey != 0)
+            {
+                EmitTransformedByteList(trimmed, line, highBit, xorKey);
+                continue;
+            }
 
-        ProcessByte(operand, line);
+            ProcessByte(trimmed, line);
+        }
     }
 
     /// <summary>
@@ -998,7 +1007,8 @@ public sealed class DirectiveProcessor
             _assembler.ReportError(ErrorCode.MissingOperand, "expected 'name = value', got '" + operand + "'", line);
             return;
         }
-        string name = operand[..eqPos].Trim();
+        // An indexed name t[1] is stored as t.1, the name a read of t[1] looks up.
+        string name = _assembler.ResolveIndexedRefs(operand[..eqPos].Trim());
         string expr = operand[(eqPos + 1)..].Trim();
         if (name.Length == 0 || expr.Length == 0)
         {
@@ -1177,20 +1187,19 @@ public sealed class DirectiveProcessor
             if (stepVal.HasValue) step = stepVal.Value;
         }
 
-        // End value passed to the loop: start plus count
+        // End value passed to the loop: count steps past the start, so count is the number of
+        // iterations in either direction (5, 3, -1 gives 5, 4, 3 and ends at 2).
         bool ascending;
         long endValue;
         if (step > 0)
         {
             ascending = true;
-            // The end value is start plus count. Interpreting that value with the step and the
-            // direction flag is left to BeginForLoop.
-            endValue = loopStart + numIter;
+            endValue = loopStart + numIter * step;
         }
         else
         {
             ascending = false;
-            endValue = loopStart + numIter;
+            endValue = loopStart + numIter * step;
         }
 
         _assembler.BeginForLoop(varName, loopStart, endValue, step, ascending, line);
@@ -1485,15 +1494,15 @@ public sealed class DirectiveProcessor
     private void ProcessSubroutine(string operand, int line)
     {
         // Create a scope for the subroutine - labels are local to this scope
-        // Use provided name or anonymous scope
-        string scopeName = operand ?? $"_sub{line}";
+        // Use provided name or anonymous scope; a missing operand arrives as an empty string.
+        string scopeName = string.IsNullOrWhiteSpace(operand) ? $"_sub{line}" : operand;
         // The operand becomes the active symbol scope as it is given, with no trimming.
         _assembler.Symbols.CurrentScope = scopeName;
     }
 
     private void ProcessScope(string operand, int line)
     {
-        string scopeName = operand ?? $"_scope{line}";
+        string scopeName = string.IsNullOrWhiteSpace(operand) ? $"_scope{line}" : operand;
         _assembler.Symbols.CurrentScope = scopeName;
     }
 
@@ -1761,7 +1770,7 @@ public sealed class DirectiveProcessor
             case "LONG" or "DC.L" or "DL":
                 fieldSize = CountFieldItems(operand) * 3;
                 break;
-            case "DS" or "RES":
+            case "DS" or "DS.B" or "RES" or "FILL":
                 {
                     var val = EvaluateExpression(operand ?? "1");
                     // For DS, a count that cannot be resolved reserves 1 byte, so later field

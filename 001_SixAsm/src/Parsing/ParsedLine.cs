@@ -8,8 +8,7 @@ namespace SixAsm.Parsing
     public sealed class ParsedLine
     {
         /// <summary>
-        /// Write-only backing field for Comment; nothing in this class reads it back, so the
-        /// comment text is kept but not exposed.
+        /// Backing field for Comment.
         /// </summary>
         private string? _comment;
 
@@ -35,7 +34,7 @@ namespace SixAsm.Parsing
         /// Optional comment text (without the leading semicolon), or
         /// <c>null</c> if there is no comment.
         /// </summary>
-        public string? Comment { set => _comment = value; }
+        public string? Comment { get => _comment; set => _comment = value; }
 
         /// <summary>
         /// True if this line contained an instruction mnemonic.

@@ -148,7 +148,7 @@ public sealed class C64Platform : PlatformBase
         AddConstant("SUREL3", 0xD414);
         AddConstant("CUTLO", 0xD415);
         AddConstant("CUTHI", 0xD416);
-        AddConstant("RESSION", 0xD417);
+        AddConstant("RESON", 0xD417);
         AddConstant("SIGVOL", 0xD418);
         AddConstant("POTX", 0xD419);
         AddConstant("POTY", 0xD41A);
