@@ -100,9 +100,11 @@ public sealed class Assembler
     internal void OpenBraceScope(int synthAnon)
     {
         // A preceding "label:" at the current PC owns the scope; otherwise
-        // the scope is anonymous.
+        // the scope is anonymous, numbered by the enclosing block's counter, since replayed
+        // lines (macro and .for bodies) all carry one line number.
+        _anonStack[^1]++;
         var owner = _pendingScopeLabel is not null && _pendingScopeLabelPc == _pc
-            ? _pendingScopeLabel : $"__anon{synthAnon}";
+            ? _pendingScopeLabel : $"__anon{_anonStack[^1]}";
         _symbols.EnterBraceScope(owner);
         _anonStack.Add(0);
     }
@@ -765,13 +767,17 @@ public sealed class Assembler
         {
             var trimmed = line.TrimStart();
             var first = trimmed.TrimStart().Split(new[] { ' ', '\t' })[0].ToUpperInvariant();
-            if (first == "ENDM" || first == ".ENDM" || first == "ENDMACRO")
+            if (first == "ENDM" || first == ".ENDM" || first == "ENDMACRO" || first == "EOM")
             {
                 _macros.EndMacroDefinition();
                 return;
             }
+            // A nested definition is counted, so that its ENDM does not close the outer macro.
             if (first == "MACRO" || first == ".MACRO" || first == "MAC")
-                _macros.AddMacroLine(line);
+            {
+                var parts = trimmed.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                _macros.BeginMacroDefinition(parts.Length > 1 ? parts[1] : "", parts.Length > 2 ? parts[2] : null, _currentFile, lineNumber);
+            }
             else _macros.AddMacroLine(line);
             return;
         }
@@ -912,12 +918,19 @@ public sealed class Assembler
             // afterwards, and cannot leak into the caller's lines.
             int ifDepth = _ifStack.Count;
             // Execute macro lines individually so .exit_macro can stop the expansion
-            foreach (var macroLine in body)
+            try
             {
-                if (_exitMacro) break;
-                // Every expanded line reports the call line's number, so errors inside a macro
-                // point at the call site.
-                AssembleLine(macroLine, line);
+                foreach (var macroLine in body)
+                {
+                    if (_exitMacro) break;
+                    // Every expanded line reports the call line's number, so errors inside a macro
+                    // point at the call site.
+                    AssembleLine(macroLine, line);
+                }
+            }
+            finally
+            {
+                _macros.EndExpansion();
             }
             // The flag is reset so that .exit_macro only stops this expansion. A caller that is
             // itself a macro keeps running.

@@ -144,7 +144,8 @@ public sealed class MacroProcessor
 		if (_capturing)
 		{
 			_nestingLevel++;
-			_capturingBody?.Add(("MACRO " + name + " " + (parameters ?? "")).Trim());
+			// Stored with its dot, so the replayed line is the directive and not a label "MACRO".
+			_capturingBody?.Add((".MACRO " + name + " " + (parameters ?? "")).Trim());
 			return;
 		}
 		_capturing = true;
@@ -219,17 +220,18 @@ public sealed class MacroProcessor
 		// "\name" labels unique within a pass.
 		int count = ++_invocationCounter;
 
+		// The expansion stays on the stack while the caller assembles its body, so macros called
+		// from the body count towards the nesting limit; EndExpansion pops it.
 		_expansionStack.Push(new MacroExpansion(macro, count));
-		try
-		{
-			// ToList forces the deferred Expand to run before the finally pops the stack. Without
-			// it, the pop would happen before any substitution took place.
-			return macro.Expand(arguments, count).ToList();
-		}
-		finally
-		{
-			_expansionStack.Pop();
-		}
+		return macro.Expand(arguments, count).ToList();
+	}
+
+	/// <summary>
+	/// Ends the innermost expansion once its body has been assembled.
+	/// </summary>
+	public void EndExpansion()
+	{
+		if (_expansionStack.Count > 0) _expansionStack.Pop();
 	}
 
 	/// <summary>
