@@ -225,7 +225,8 @@ internal static class Program
             if (!cliOptions.Quiet)
             {
                 Console.WriteLine($"Assembled {result.Output.Length} bytes to {outputFile}");
-                Console.WriteLine($"  Address range: ${result.StartAddress:X4}-${result.EndAddress:X4}");
+                // EndAddress is exclusive, so one is subtracted to show the last byte's address.
+                Console.WriteLine($"  Address range: ${result.StartAddress:X4}-${result.EndAddress - 1:X4}");
 
                 if (result.MemoryRanges.Count > 0)
                 {

@@ -353,7 +353,8 @@ public sealed class PeepholeAnalyzer
         'A' => info.Mnemonic is "LDA" or "PLA" or "TXA" or "TYA" or "ADC" or "SBC"
                                 or "AND" or "ORA" or "EOR" or "ASL" or "LSR"
                                 or "ROL" or "ROR" or "LAX" or "LXA" or "ALR"
-                                or "ASR" or "ARR" or "ANC" or "ANC2" or "ANE" or "XAA",
+                                or "ASR" or "ARR" or "ANC" or "ANC2" or "ANE" or "XAA"
+                                or "SLO" or "RLA" or "SRE" or "RRA" or "ISB" or "ISC" or "LAS",
         'X' => info.Mnemonic is "LDX" or "TAX" or "LAX" or "LAS" or "TSX"
                                 or "INX" or "DEX" or "LXA" or "AXS" or "SBX",
         'Y' => info.Mnemonic is "LDY" or "TAY" or "INY" or "DEY",

@@ -119,13 +119,13 @@ namespace SixAsm.Output
             Array.Copy(nameBytes, 0, d64, bamOffset + 0x90, 16);
 
             // Disk ID
-            d64[bamOffset + 0xA0] = 0xA0;
-            // Bytes $A2-$A3 are the disk ID; $A5-$A6 hold the DOS type "2A", with padding around
-            // them.
-            d64[bamOffset + 0xA2] = 0x32; // '2'
-            d64[bamOffset + 0xA3] = 0x41; // 'A'
-            d64[bamOffset + 0xA4] = 0xA0;
-            d64[bamOffset + 0xA5] = 0xA0;
+            // Bytes $A2-$A3 are the disk ID; $A5-$A6 hold the DOS type "2A", with $A0 padding
+            // around them from $A0 to $AA.
+            Array.Fill(d64, (byte)0xA0, bamOffset + 0xA0, 11);
+            d64[bamOffset + 0xA2] = 0x30; // '0'
+            d64[bamOffset + 0xA3] = 0x30; // '0'
+            d64[bamOffset + 0xA5] = 0x32; // '2'
+            d64[bamOffset + 0xA6] = 0x41; // 'A'
 
             // Directory sector chain (Track 18, Sector 1)
             int dirOffset = GetOffset(18, 1);

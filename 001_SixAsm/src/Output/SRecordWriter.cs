@@ -29,7 +29,7 @@ namespace SixAsm.Output
             int address = startAddress;
             // If the last byte passes $FFFF, every record uses the 24-bit S2/S8 forms so the whole
             // file has one address width.
-            bool use32Bit = startAddress + data.Length > 0xFFFF;
+            bool use32Bit = startAddress + data.Length - 1 > 0xFFFF;
 
             while (offset < data.Length)
             {
