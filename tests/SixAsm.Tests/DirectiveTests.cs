@@ -24,6 +24,12 @@ public class DirectiveTests
     }
 
     [Fact]
+    public void NestedForKeepsTheOuterLoopBounds()
+    {
+        Assert.Equal("00 01 10 00 01 11 00 01 12", Asm.Hex("* = $1000\n.for i = 0, 3\n.for j = 0, 2\n .byte j\n.endfor\n .byte i+$10\n.endfor\n"));
+    }
+
+    [Fact]
     public void ListingOfForAndIncludeRowsCountsEachInstructionOnce()
     {
         using var cli = new CliRun();

@@ -80,6 +80,8 @@ public sealed class Assembler
     private readonly List<string> _blockBody = new();
     private readonly List<string> _blockElseBody = new();
     private readonly List<int> _anonStack = [0]; // counters for anonymous/unscoped blocks
+    private int _blockDepth;                 // open braces of the block being captured
+    private bool _blockInElse;               // capturing the else-body of an if
     // Optional leading "label:" that owns the next emitted byte (for/while).
     private string? _blockLabel = "";
     // List variables are compile-time only; this indexes them by name.
@@ -762,6 +764,13 @@ public sealed class Assembler
     /// </summary>
     private void AssembleLine(string line, int lineNumber)
     {
+        // In brace-block capture: accumulate lines until the matching '}'
+        if (_capturingBlock)
+        {
+            CaptureBlockLine(line);
+            return;
+        }
+
         // In macro capture: accumulate lines, only recognize ENDM
         if (_macros.IsCapturing)
         {
@@ -810,6 +819,8 @@ public sealed class Assembler
             _forBody!.Add(line);
             return;
         }
+
+        if (TryBlockOrMacroCall(line, lineNumber)) return;
 
         var lexTokens = Lexer.TokenizeLine(line);
         var p = new LineParser(lexTokens, _errors);
@@ -891,6 +902,161 @@ public sealed class Assembler
                 AssembleInstruction(parsed.Mnemonic, parsed.RawOperand, lineNumber);
             }
         }
+    }
+
+    /// <summary>
+    /// Starts capturing a brace block ("[label:] .for|while|if (…) {" or ".macro name(params) {"),
+    /// or expands a parenthesised macro call (":name(args)", or "[label:] name(args)" where name
+    /// is a defined macro). Returns false for any other line.
+    /// </summary>
+    private bool TryBlockOrMacroCall(string line, int lineNumber)
+    {
+        var def = _macroDefRe.Match(line);
+        var flow = _controlFlowRe.Match(line);
+        if (def.Success && def.Groups[3].Value.Trim() == "{")
+        {
+            (_blockKind, _blockMacroName, _blockMacroParams) = (BlockKind.Macro, def.Groups[1].Value, def.Groups[2].Value);
+            (_blockHeader, _blockLabel) = ("", null);
+        }
+        else if (flow.Success && flow.Groups[3].Value.TrimEnd().EndsWith('{'))
+        {
+            _blockKind = Enum.Parse<BlockKind>(flow.Groups[2].Value, ignoreCase: true);
+            _blockHeader = flow.Groups[3].Value.TrimEnd()[..^1].Trim();
+            _blockLabel = flow.Groups[1].Success ? flow.Groups[1].Value : null;
+        }
+        else
+        {
+            // The bare form applies only to macro names, so "jmp ($fffc)" is left alone.
+            var call = _macroCallColonRe.Match(line);
+            var bare = call.Success ? null : _macroCallBareRe.Match(line);
+            if (bare != null && (!bare.Success || !_macros.IsMacro(bare.Groups[2].Value))) return false;
+            if (!AssemblyEnabled) return true;
+            if (bare != null && bare.Groups[1].Success) HandleLabel(bare.Groups[1].Value, lineNumber);
+            ExpandMacro(bare?.Groups[2].Value ?? call.Groups[1].Value, bare?.Groups[3].Value ?? call.Groups[2].Value, lineNumber);
+            return true;
+        }
+        _capturingBlock = true;
+        _blockStartLine = lineNumber;
+        (_blockDepth, _blockInElse) = (1, false);
+        _blockBody.Clear();
+        _blockElseBody.Clear();
+        return true;
+    }
+
+    /// <summary>
+    /// Adds a line to the brace block being captured, counting nested braces outside strings and
+    /// comments. The matching '}' runs the block; after "} else {" an if collects its else-body.
+    /// </summary>
+    private void CaptureBlockLine(string line)
+    {
+        int parens = 0; char inStr = '\0';
+        for (int i = 0; i < line.Length; i++)
+        {
+            char c = line[i];
+            if (inStr != '\0') { if (c == inStr) inStr = '\0'; continue; }
+            if (c == '"' || c == '\'') { inStr = c; continue; }
+            if (c == '(') parens++;
+            else if (c == ')') parens--;
+            // A ';' inside parentheses separates the parts of a for header; it is no comment.
+            else if (parens == 0 && (c == ';' || (c == '/' && i + 1 < line.Length && line[i + 1] == '/'))) break;
+            else if (c == '{') _blockDepth++;
+            else if (c == '}' && --_blockDepth == 0)
+            {
+                if (!string.IsNullOrWhiteSpace(line[..i])) (_blockInElse ? _blockElseBody : _blockBody).Add(line[..i]);
+                if (_blockKind == BlockKind.If && !_blockInElse && System.Text.RegularExpressions.Regex.IsMatch(
+                        line[(i + 1)..], @"^\s*else\s*\{\s*(?://.*|;.*)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                {
+                    (_blockDepth, _blockInElse) = (1, true);
+                    return;
+                }
+                _capturingBlock = false;
+                RunBlock();
+                return;
+            }
+        }
+        (_blockInElse ? _blockElseBody : _blockBody).Add(line);
+    }
+
+    /// <summary>
+    /// Runs a closed brace block: registers a macro, or assembles an if, while or for body. Each
+    /// run is wrapped in "{" … "}", so it gets its own brace scope, owned by the block's leading
+    /// label when there is one.
+    /// </summary>
+    private void RunBlock()
+    {
+        // Copied first: a block nested in the body reuses the capture fields.
+        var (kind, header, line) = (_blockKind, _blockHeader, _blockStartLine);
+        var body = new List<string> { "{" };
+        body.AddRange(_blockBody);
+        body.Add("}");
+        var elseBody = new List<string> { "{" };
+        elseBody.AddRange(_blockElseBody);
+        elseBody.Add("}");
+        if (!AssemblyEnabled) return;
+        if (!string.IsNullOrEmpty(_blockLabel)) HandleLabel(_blockLabel, line);
+
+        switch (kind)
+        {
+            case BlockKind.Macro:
+                _macros.BeginMacroDefinition(_blockMacroName, _blockMacroParams, _currentFile, line);
+                body.ForEach(_macros.AddMacroLine);
+                _macros.EndMacroDefinition();
+                break;
+            case BlockKind.If:
+                foreach (var bodyLine in EvalScriptValue(header) != 0 ? body : elseBody)
+                    AssembleLine(bodyLine, line);
+                break;
+            case BlockKind.While:
+                for (int iterations = 0; EvalScriptValue(header) != 0; iterations++)
+                {
+                    // Infinite-loop guard, as for .for
+                    if (iterations >= 65536)
+                    {
+                        ReportError(ErrorCode.RepeatNegative, ".while loop exceeded 65536 iterations", line);
+                        break;
+                    }
+                    foreach (var bodyLine in body) AssembleLine(bodyLine, line);
+                }
+                break;
+            case BlockKind.For:
+                RunForBlock(header, body, line);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Runs a "for (init; condition; step) { … }" block through the .for replay: init is
+    /// "[var] name = expr", the condition "name &lt; expr" (or &lt;=, &gt;, &gt;=), the step
+    /// "name++", "name--", "name += expr" or "name -= expr".
+    /// </summary>
+    private void RunForBlock(string header, List<string> body, int line)
+    {
+        var spec = header.StartsWith('(') && MatchParen(header, 0) == header.Length - 1 ? header[1..^1] : header;
+        var parts = SplitTopLevel(spec, ';');
+        var init = parts.Count == 3 ? System.Text.RegularExpressions.Regex.Match(parts[0], @"^\s*(?:var\s+)?([A-Za-z_]\w*)\s*=(.+)$") : null;
+        var cond = parts.Count == 3 ? System.Text.RegularExpressions.Regex.Match(parts[1], @"^\s*([A-Za-z_]\w*)\s*(<=|>=|<|>)(.+)$") : null;
+        var step = parts.Count == 3 ? System.Text.RegularExpressions.Regex.Match(parts[2], @"^\s*([A-Za-z_]\w*)\s*(\+\+|--|\+=|-=)(.*)$") : null;
+        if (init is not { Success: true } || cond is not { Success: true } || step is not { Success: true })
+        {
+            ReportError(ErrorCode.SyntaxError,
+                $".for {header}: expected (init; condition; step), e.g. (var i = 0; i < 8; i++)", line);
+            return;
+        }
+
+        long bound = EvalScriptValue(cond.Groups[3].Value);
+        string op = cond.Groups[2].Value;
+        long stepValue = step.Groups[2].Value switch
+        {
+            "++" => 1,
+            "--" => -1,
+            "+=" => EvalScriptValue(step.Groups[3].Value),
+            _ => -EvalScriptValue(step.Groups[3].Value)
+        };
+        // The replay runs while var < end (or > end); an inclusive bound moves the end one on.
+        long end = op == "<=" ? bound + 1 : op == ">=" ? bound - 1 : bound;
+        BeginForLoop(init.Groups[1].Value, EvalScriptValue(init.Groups[2].Value), end, stepValue, op.StartsWith('<'), line);
+        _forBody!.AddRange(body);
+        ExecuteForLoop(line);
     }
 
     /// <summary>
@@ -1123,11 +1289,14 @@ public sealed class Assembler
         var body = _forBody;
         var varName = _forVarName;
         var start = _forStart;
+        // Taken before the body runs: a nested loop in the body begins its own capture in these
+        // fields.
+        var (end, step, isLessThan) = (_forEnd, _forStep, _forConditionIsLessThan);
 
         var iterations = 0;
         // When step is zero or points away from the end, the loop never ends on its own. Only the
         // iteration guard stops it.
-        for (long iter = start; _forConditionIsLessThan ? iter < _forEnd : iter > _forEnd; iter += _forStep)
+        for (long iter = start; isLessThan ? iter < end : iter > end; iter += step)
         {
             // Infinite-loop guard
             if (iterations++ > 65536)
