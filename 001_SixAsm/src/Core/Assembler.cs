@@ -1370,8 +1370,9 @@ public sealed class Assembler
         // has been emitted since the label.
         _pendingScopeLabelPc = _pc;
         DefineLabelAt(name, _pc, line);
-        // A global label opens the scope of the local (.x / @x) labels that follow it.
-        if (!SymbolTable.IsLocalName(name)) _symbols.CurrentScope = name;
+        // A global label opens the scope of the local (.x / @x) labels that follow it; a label
+        // inside a brace scope belongs to that scope and is no global label.
+        if (!SymbolTable.IsLocalName(name) && _symbols.BracePath.Length == 0) _symbols.CurrentScope = name;
     }
 
     /// <summary>
