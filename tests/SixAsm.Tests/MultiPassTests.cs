@@ -78,4 +78,10 @@ public class MultiPassTests
     {
         Assert.Equal("04 10 A5 12 60", Asm.Hex("* = $1000\n        .word val\n        lda zp\nval = L\nL:      rts\nzp = $12\n"));
     }
+
+    [Fact]
+    public void EquateRedefinedInALoopBodyDoesNotForceMorePasses()
+    {
+        Assert.Equal("4C 06 10 00 02 04 60", Asm.Hex(Twice(".for i = 0, 3\nval = i * 2\n        .byte val\n.endfor\n")));
+    }
 }

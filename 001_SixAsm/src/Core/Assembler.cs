@@ -44,6 +44,10 @@ public sealed class Assembler
     // overruns the line.
     private int? _rasterBudget;
     private readonly List<ViceDebugCommand> _viceCommands = new();
+    // Equates defined in this pass, and symbols read before their definition in this pass: a
+    // definition that changes such a read value makes another pass necessary.
+    private readonly HashSet<Symbol> _definedThisPass = new();
+    private readonly HashSet<Symbol> _forwardReads = new();
     private int? _bankConfig;
     private int? _alignLimitEnd;
     private string? _alignLimitName;
@@ -542,6 +546,8 @@ public sealed class Assembler
             _cycleBlockTotal = 0;
             ClearAlignLimit();
             _viceCommands.Clear();
+            _definedThisPass.Clear();
+            _forwardReads.Clear();
             _pendingScopeLabel = null;
             _assemblyEnabled = true;
             _stopAssembly = false;
@@ -1809,6 +1815,7 @@ public sealed class Assembler
         if (symbol != null)
         {
             symbol.MarkReferenced(_currentFile, _currentLine + 1);
+            if (!_definedThisPass.Contains(symbol)) _forwardReads.Add(symbol);
             // A placeholder (or an equate whose operand is unresolved) has no value yet.
             return symbol.IsUnknown ? null : symbol.Value;
         }
@@ -1823,20 +1830,20 @@ public sealed class Assembler
 
     /// <summary>
     /// Define an equate or named constant at the current site. Resolving a symbol that was read
-    /// while unknown, or giving the same definition a new value on a later pass, means earlier
-    /// reads in this pass used a stale value, so another pass is run. A mutable variable may
-    /// change its value at the same site (inside a loop) without that.
+    /// while unknown, or changing the value that this pass read before the definition (a value
+    /// from the previous pass), means those reads were stale, so another pass is run. A mutable
+    /// variable only counts when it resolves an unknown read.
     /// </summary>
     internal void DefineConstant(string name, long value, int line, bool mutable = false)
     {
         var existing = _symbols.LookupCurrentScope(name);
-        if (existing != null && (existing.IsUnknown || (!mutable && existing.Value != value &&
-            existing.DefinedInFile == _currentFile && existing.DefinedAtLine == line)))
+        if (existing != null && (existing.IsUnknown ||
+            (!mutable && existing.Value != value && _forwardReads.Contains(existing))))
         {
             Verbose($"Line {line}: '{name}' resolved or changed -> ${value:X4}");
             _phaseErrors = true;
         }
-        _symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line);
+        _definedThisPass.Add(_symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line));
     }
 
     /// <summary>Diagnostic position of an earlier definition (.include file-aware).</summary>
