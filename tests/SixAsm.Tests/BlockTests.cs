@@ -37,4 +37,10 @@ public class BlockTests
 
         Assert.Equal("A9 05 69 06 D0 FA A9 01 69 02 D0 FA 6C FC FF", Asm.Hex(source));
     }
+
+    [Fact]
+    public void UnterminatedBlockIsReported()
+    {
+        Assert.Equal("Unterminated .while block opened at line 2 (missing '}')", Asm.Errors("* = $1000\nwhile (* < $1003) {\n        nop\n"));
+    }
 }
