@@ -43,4 +43,17 @@ public class BlockTests
     {
         Assert.Equal("Unterminated .while block opened at line 2 (missing '}')", Asm.Errors("* = $1000\nwhile (* < $1003) {\n        nop\n"));
     }
+
+    [Fact]
+    public void BlockBodyLinesGetTheirOwnListingRows()
+    {
+        using var cli = new CliRun();
+        var source = cli.Write("if.asm", "* = $1000\n.cycles\n.if (1) {\n        lda #1\n        sta $d020\n}\n.endcycles\n");
+
+        Assert.Equal(0, cli.Run("-q", "--list", source).Code);
+
+        var listing = File.ReadAllText(cli.PathOf("if.lst"));
+        Assert.Matches(@"3  1002:  8D 20 D0\s+4\s+sta \$d020", listing);
+        Assert.Contains(";>>> 6 cycles", listing);
+    }
 }

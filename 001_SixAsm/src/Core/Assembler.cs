@@ -1010,7 +1010,8 @@ public sealed class Assembler
                 break;
             case BlockKind.If:
                 foreach (var bodyLine in EvalScriptValue(header) != 0 ? body : elseBody)
-                    AssembleLine(bodyLine, line);
+                    ReplayLine(bodyLine, line);
+                EndReplay();
                 break;
             case BlockKind.While:
                 for (int iterations = 0; EvalScriptValue(header) != 0; iterations++)
@@ -1021,8 +1022,9 @@ public sealed class Assembler
                         ReportError(ErrorCode.RepeatNegative, ".while loop exceeded 65536 iterations", line);
                         break;
                     }
-                    foreach (var bodyLine in body) AssembleLine(bodyLine, line);
+                    foreach (var bodyLine in body) ReplayLine(bodyLine, line);
                 }
+                EndReplay();
                 break;
             case BlockKind.For:
                 RunForBlock(header, body, line);
@@ -1318,27 +1320,7 @@ public sealed class Assembler
 
             foreach (var forLine in body)
             {
-                _lastInstructionCycles = null;
-                _lineStartPc = _pc;
-
-                // Every body line carries the .for line number, so listing entries and errors
-                // point back at the loop header.
-                AssembleLine(forLine, line);
-
-                // Collect bytes for listing — skip blank lines that emit nothing
-                byte[] forLineBytes = CollectBytesEmitted(_lineStartPc, _pc);
-                if (forLineBytes.Length > 0 || !string.IsNullOrWhiteSpace(forLine))
-                {
-                    _listing.Add(new ListingEntry
-                    {
-                        LineNumber = line,
-                        Address = _lineStartPc,
-                        Bytes = forLineBytes,
-                        SourceText = forLine,
-                        FileName = _currentFile,
-                        Cycles = _lastInstructionCycles
-                    });
-                }
+                ReplayLine(forLine, line);
 
                 // Returning early here leaves _forBody set. It is replaced the next time a loop
                 // begins.
@@ -1348,7 +1330,42 @@ public sealed class Assembler
 
         _forBody = null;
         _forVarName = null;
-        // The ENDFOR line's own listing row holds no bytes or cycles of the body.
+        EndReplay();
+    }
+
+    /// <summary>
+    /// Assembles one replayed body line (of a loop or brace block) with its own listing row.
+    /// </summary>
+    private void ReplayLine(string forLine, int line)
+    {
+        _lastInstructionCycles = null;
+        _lineStartPc = _pc;
+
+        // Every body line carries the .for (or block) line number, so listing entries and errors
+        // point back at the loop header.
+        AssembleLine(forLine, line);
+
+        // Collect bytes for listing — skip blank lines that emit nothing
+        byte[] forLineBytes = CollectBytesEmitted(_lineStartPc, _pc);
+        if (forLineBytes.Length > 0 || !string.IsNullOrWhiteSpace(forLine))
+        {
+            _listing.Add(new ListingEntry
+            {
+                LineNumber = line,
+                Address = _lineStartPc,
+                Bytes = forLineBytes,
+                SourceText = forLine,
+                FileName = _currentFile,
+                Cycles = _lastInstructionCycles
+            });
+        }
+    }
+
+    /// <summary>
+    /// After a replay, the closing line's own listing row holds no bytes or cycles of the body.
+    /// </summary>
+    private void EndReplay()
+    {
         _lineStartPc = _pc;
         _lastInstructionCycles = null;
     }
