@@ -56,4 +56,10 @@ public class BlockTests
         Assert.Matches(@"3  1002:  8D 20 D0\s+4\s+sta \$d020", listing);
         Assert.Contains(";>>> 6 cycles", listing);
     }
+
+    [Fact]
+    public void OrdinaryCallWhoseArgumentsStartAndEndWithParenthesesKeepsThem()
+    {
+        Assert.Equal("04 03 05 06", Asm.Hex("* = $1000\n.macro m a, b\n        .byte a, b\n.endm\n        m (1+1)*2, (3)\n        m(5, 6)\n"));
+    }
 }

@@ -936,9 +936,12 @@ public sealed class Assembler
             var call = _macroCallColonRe.Match(line);
             var bare = call.Success ? null : _macroCallBareRe.Match(line);
             if (bare != null && (!bare.Success || !_macros.IsMacro(bare.Groups[2].Value))) return false;
+            // The arguments must be one parenthesised group: "m (a+1)*2, (b)" is an ordinary call.
+            var args = bare?.Groups[3].Value ?? call.Groups[2].Value;
+            if (MatchParen("(" + args + ")", 0) != args.Length + 1) return false;
             if (!AssemblyEnabled) return true;
             if (bare != null && bare.Groups[1].Success) HandleLabel(bare.Groups[1].Value, lineNumber);
-            ExpandMacro(bare?.Groups[2].Value ?? call.Groups[1].Value, bare?.Groups[3].Value ?? call.Groups[2].Value, lineNumber);
+            ExpandMacro(bare?.Groups[2].Value ?? call.Groups[1].Value, args, lineNumber);
             return true;
         }
         _capturingBlock = true;
