@@ -23,6 +23,13 @@ public class BlockTests
     }
 
     [Fact]
+    public void VariableAssignedInABlockBodyChangesTheOuterVariable()
+    {
+        Assert.Equal("00 01 02", Asm.Hex("* = $1000\n.var x = 0\n.while (x < 3) {\n        .byte x\n        .eval x = x + 1\n}\n"));
+        Assert.Equal("0A", Asm.Hex("* = $1000\n.var sum = 0\n.for (var i = 1; i <= 4; i++) {\n        .eval sum = sum + i\n}\n        .byte sum\n"));
+    }
+
+    [Fact]
     public void IfElseBlockAssemblesOneBranch()
     {
         var hex = Asm.Hex("* = $1000\n.if (1) {\n        lda #1\n} else {\n        lda #2\n}\n.if (0) {\n        lda #3\n} else {\n        lda #4\n}\n");

@@ -1852,18 +1852,29 @@ public sealed class Assembler
     /// Define an equate or named constant at the current site. Resolving a symbol that was read
     /// while unknown, or changing the value that this pass read before the definition (a value
     /// from the previous pass), means those reads were stale, so another pass is run. A mutable
-    /// variable only counts when it resolves an unknown read.
+    /// variable only counts when it resolves an unknown read. A variable that the current brace
+    /// scope does not hold but an enclosing scope does is assigned there, so a loop condition
+    /// read outside the body sees the value the body set.
     /// </summary>
     internal void DefineConstant(string name, long value, int line, bool mutable = false)
     {
         var existing = _symbols.LookupCurrentScope(name);
+        var outer = mutable && existing == null && _symbols.Lookup(name) is { Type: SymbolType.Constant } visible
+            ? visible : null;
+        existing ??= outer;
         if (existing != null && (existing.IsUnknown ||
             (!mutable && existing.Value != value && _forwardReads.Contains(existing))))
         {
             Verbose($"Line {line}: '{name}' resolved or changed -> ${value:X4}");
             _phaseErrors = true;
         }
-        _definedThisPass.Add(_symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line));
+        if (outer != null)
+        {
+            outer.SetValue(value);
+            _definedThisPass.Add(outer);
+        }
+        else
+            _definedThisPass.Add(_symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line));
     }
 
     /// <summary>Diagnostic position of an earlier definition (.include file-aware).</summary>
