@@ -237,6 +237,18 @@ public class CliTests
     }
 
     [Fact]
+    public void BareDotEndStopsAssemblyOnlyWithEndKeyword()
+    {
+        using var cli = new CliRun();
+        var source = cli.Write("dotend.asm", "* = $c000\n        lda #1\n        .end\n        nop\n");
+
+        Assert.Equal(0, cli.Run("-q", "--endkeyword", source).Code);
+        Assert.Equal(new byte[] { 0x00, 0xC0, 0xA9, 0x01 }, File.ReadAllBytes(cli.PathOf("dotend.prg")));
+        Assert.Equal(0, cli.Run("-q", source).Code);
+        Assert.Equal(new byte[] { 0x00, 0xC0, 0xA9, 0x01, 0xEA }, File.ReadAllBytes(cli.PathOf("dotend.prg")));
+    }
+
+    [Fact]
     public void HelpAndVersion()
     {
         using var cli = new CliRun();

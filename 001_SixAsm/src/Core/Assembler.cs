@@ -834,6 +834,11 @@ public sealed class Assembler
 
         if (parsed.IsEmpty) return;
 
+        // The parser takes a lone dot name it does not know, such as ".end", for a label; a
+        // directive registered under that name (END with --endkeyword) runs instead.
+        if (!parsed.HasMnemonic && parsed.Label is { } lone && lone.StartsWith('.') && IsDirective(lone))
+            (parsed.Mnemonic, parsed.HasMnemonic, parsed.IsDirective, parsed.Label) = (lone, true, true, null);
+
         // ENDS/ENDSTRUCT closes a structure and is never taken for a field.
         bool endsForm = parsed.HasMnemonic &&
             (parsed.Mnemonic.Equals("ENDSTRUCT", StringComparison.OrdinalIgnoreCase) ||
