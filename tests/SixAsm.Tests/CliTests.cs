@@ -140,6 +140,19 @@ public class CliTests
     }
 
     [Fact]
+    public void CrossReferenceKeepsReadsBeforeAnEquatesDefinition()
+    {
+        using var cli = new CliRun();
+        var source = cli.Write("d.asm", "* = $1000\n        lda #LATE\nEARLY = 1\nLATE = 2\n        lda #EARLY\n");
+
+        Assert.Equal(0, cli.Run("-q", "--list", source).Code);
+
+        var listing = File.ReadAllText(cli.PathOf("d.lst"));
+        Assert.Matches(@"LATE\s+<- d\.asm:2\n", listing);
+        Assert.Matches(@"EARLY\s+<- d\.asm:5\n", listing);
+    }
+
+    [Fact]
     public void WritesViceLabelsAndBreakpoints()
     {
         using var cli = new CliRun();
@@ -190,6 +203,15 @@ public class CliTests
         Assert.Contains("bad.asm(2): Error: Unknown instruction: foo", err);
         Assert.False(File.Exists(cli.PathOf("bad.prg")));
         Assert.False(File.Exists(cli.PathOf("bad.sym")));
+    }
+
+    [Fact]
+    public void UndefinedSymbolIsReportedAtItsFirstReference()
+    {
+        using var cli = new CliRun();
+        var source = cli.Write("c.asm", "* = $1000\n        lda #1\n        jmp nowhere\n        rts\n");
+
+        Assert.Contains("c.asm(3): Error: Undefined symbol: nowhere", cli.Run(source).Err);
     }
 
     [Fact]

@@ -43,6 +43,17 @@ public class DirectiveTests
         Assert.Equal(2, lines.Count(l => l.Contains(";>>> 4 cycles")));
     }
 
+    [Fact]
+    public void BlockCommentsInIncludedFilesAreStripped()
+    {
+        using var cli = new CliRun();
+        cli.Write("inc.asm", " lda #1 /* one */\n/* two\n lines */\n ldx #2\n");
+        var source = cli.Write("main.asm", "* = $1000\n.include \"inc.asm\"\n");
+
+        Assert.Equal(0, cli.Run("-q", source).Code);
+        Assert.Equal(new byte[] { 0x00, 0x10, 0xA9, 0x01, 0xA2, 0x02 }, File.ReadAllBytes(cli.PathOf("main.prg")));
+    }
+
     // --- Text ---
 
     [Fact]

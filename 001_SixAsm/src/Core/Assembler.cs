@@ -655,11 +655,12 @@ public sealed class Assembler
             _pass++;
         }
 
-        // Check for undefined labels after final pass
+        // Check for undefined labels after final pass; each is reported at its first reference.
         foreach (var sym in _symbols.GetAllSymbols(SymbolSortMode.Alphabetical).Where(s => s.IsUnknown).ToList())
         {
+            var (file, line) = sym.References.FirstOrDefault();
             ReportError(ErrorCode.UndefinedSymbol,
-                "Undefined symbol: " + sym.Name);
+                "Undefined symbol: " + sym.Name, line > 0 ? line : null, file);
         }
 
         // Detect overlapping segments
@@ -1157,9 +1158,9 @@ public sealed class Assembler
         string[] lines;
         try
         {
-            // The file is read again on every pass, but its contents are not passed through
-            // StripBlockComments.
-            lines = File.ReadAllLines(filename);
+            // The file is read again on every pass; its block comments are stripped as the main
+            // source's are.
+            lines = StripBlockComments(string.Join('\n', File.ReadAllLines(filename))).Split('\n');
         }
         catch (Exception ex)
         {
@@ -1848,7 +1849,7 @@ public sealed class Assembler
         Verbose($"Line {_currentLine + 1}: Forward reference to '{name}'");
         // An undefined name gets a placeholder with value 0 and returns null. The caller then
         // treats the operand as unresolved, and pass 1 is marked unstable.
-        _symbols.Define(name, SymbolType.Label, 0L, SymbolFlags.Unknown, null, 0);
+        _symbols.Define(name, SymbolType.Label, 0L, SymbolFlags.Unknown, null, 0).MarkReferenced(_currentFile, _currentLine + 1);
         if (_pass == 1) _phaseErrors = true;
         return null;
     }
@@ -1879,7 +1880,12 @@ public sealed class Assembler
             _definedThisPass.Add(outer);
         }
         else
-            _definedThisPass.Add(_symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line));
+        {
+            var sym = _symbols.Define(name, SymbolType.Constant, value, SymbolFlags.None, _currentFile, line);
+            // The reads recorded on the symbol this one replaces stay in the cross reference.
+            if (existing != null) sym.References.AddRange(existing.References);
+            _definedThisPass.Add(sym);
+        }
     }
 
     /// <summary>Diagnostic position of an earlier definition (.include file-aware).</summary>
@@ -1892,11 +1898,11 @@ public sealed class Assembler
     /// <summary>
     /// Report an error.
     /// </summary>
-    internal void ReportError(ErrorCode code, string message, int? line = null)
+    internal void ReportError(ErrorCode code, string message, int? line = null, string? file = null)
     {
         var error = new AssemblerError(code, ErrorSeverity.Error, message)
         {
-            FileName = _currentFile,
+            FileName = file ?? _currentFile,
             Line = line ?? (_currentLine + 1),
             Column = 1,
         };
