@@ -192,6 +192,18 @@ public class CliTests
     }
 
     [Fact]
+    public void AnalyzerDoesNotPairInstructionsAcrossALabel()
+    {
+        using var cli = new CliRun();
+        var source = cli.Write("lbl.asm", "* = $c000\n        sta $20\nagain:\n        lda $20\n        bne again\n        rts\n");
+
+        var (code, stdout, _) = cli.Run("--analyze", source);
+
+        Assert.Equal(0, code);
+        Assert.Contains("No optimization suggestions found.", stdout);
+    }
+
+    [Fact]
     public void ErrorsGoToStderrWithExitCodeOneAndNothingWritten()
     {
         using var cli = new CliRun();

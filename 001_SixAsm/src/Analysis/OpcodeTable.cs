@@ -9,10 +9,10 @@ public sealed class OpcodeInfo
 
     public string Mnemonic { get; init; } = "";
     public AddressingMode Mode { get; init; }
-    public byte Opcode { init => _opcode = value; }
+    public byte Opcode { get => _opcode; init => _opcode = value; }
     public int Size { get; init; }
     public int? Cycles { get; init; }
-    public bool IsIllegal { init => _isIllegal = value; }
+    public bool IsIllegal { get => _isIllegal; init => _isIllegal = value; }
 }
 
 public sealed class OpcodeTable

@@ -1,5 +1,6 @@
 using SixAsm.Core;
 using SixAsm.Instructions;
+using SixAsm.Parsing;
 
 namespace SixAsm.Analysis;
 
@@ -31,14 +32,15 @@ public sealed class PeepholeAnalyzer
             var (entry, info) = decoded[i];
             if (info == null) continue;
 
-            // Pairs each instruction with the next decoded one, skipping byte-less entries, so a
-            // label line between two instructions does not split the pair.
+            // Pairs each instruction with the next decoded one, skipping byte-less entries such as
+            // comments. A label, on its own line or on the second instruction, ends the pair:
+            // code that branches to it does not come through the first instruction.
             int j = i + 1;
-            while (j < decoded.Length && decoded[j].Info == null) j++;
+            while (j < decoded.Length && decoded[j].Info == null && !HasLabel(decoded[j].Entry)) j++;
             if (j >= decoded.Length) continue;
 
             var (entry2, info2) = decoded[j];
-            if (info2 == null) continue;
+            if (info2 == null || HasLabel(entry2)) continue;
 
             CheckIllegalSubstitution(suggestions, entry, info, entry2, info2);
             CheckRedundantLoadStore(suggestions, entry, info, entry2, info2);
@@ -281,6 +283,8 @@ public sealed class PeepholeAnalyzer
         for (int j = firstIdx + 1; j < decoded.Length && j <= firstIdx + 8; j++)
         {
             var (_, i2) = decoded[j];
+            // A label ends the scan as a branch does: code that jumps to it may not hold the value.
+            if (HasLabel(decoded[j].Entry)) break;
             if (i2 == null) continue;
 
             // Any jump, call, return or branch ends the scan, since code reached from elsewhere
@@ -294,9 +298,10 @@ public sealed class PeepholeAnalyzer
                 if (i2.Mnemonic == i1.Mnemonic && i2.Mode == AddressingMode.Immediate8 &&
                     SameOperand(e1, i1, e2, i2))
                 {
-                    // An adjacent duplicate is left to CheckRedundantLoadStore, which already
-                    // reports it, so this avoids a second report for the same pair.
-                    if (j == firstIdx + 1) break;
+                    // A duplicate with no instruction between, byte-less lines aside, is left to
+                    // CheckRedundantLoadStore, which already reports it, so this avoids a second
+                    // report for the same pair.
+                    if (Array.FindIndex(decoded, firstIdx + 1, d => d.Info != null) == j) break;
 
                     suggestions.Add(new OptSuggestion
                     {
@@ -313,6 +318,13 @@ public sealed class PeepholeAnalyzer
             }
         }
     }
+
+    /// <summary>
+    /// True when the entry's source line defines a label, read as the assembler's line parser
+    /// reads it.
+    /// </summary>
+    private static bool HasLabel(ListingEntry entry) =>
+        new LineParser(Lexer.TokenizeLine(entry.SourceText), new ErrorReporter()).Parse().HasLabel;
 
     private static bool IsLaxCompatible(AddressingMode mode) =>
         mode is AddressingMode.ZeroPage or AddressingMode.ZeroPageY
