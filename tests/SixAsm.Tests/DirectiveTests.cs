@@ -15,6 +15,12 @@ public class DirectiveTests
         Assert.Equal("AD 00 20 60", hex);
     }
 
+    [Fact]
+    public void DirectiveInColumnOneTakesASymbolOperand()
+    {
+        Assert.Equal("00 10 02", Asm.Hex("start = $1000\nORG start\nDW start\ndata .byte 2\n"));
+    }
+
     // --- Loops ---
 
     [Fact]

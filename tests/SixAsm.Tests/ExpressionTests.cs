@@ -14,6 +14,15 @@ public class ExpressionTests
     }
 
     [Fact]
+    public void TextLeftAfterAnExpressionLeavesItUnresolved()
+    {
+        var evaluator = new SixAsm.Parsing.ExpressionEvaluator(_ => null);
+
+        Assert.True(evaluator.Evaluate(" 1 + 2 ").IsResolved);
+        Assert.False(evaluator.Evaluate("1 2").IsResolved);
+    }
+
+    [Fact]
     public void DottedWordOperatorsAfterSymbol()
     {
         var hex = Asm.Hex("* = $1000\na1 = 6\n        lda #a1 .and. 0\n        lda #a1 .or. 0\n        lda #a1 .xor. 3\n        lda #a1 .mod. 4\n");

@@ -40,6 +40,11 @@ public sealed class ExpressionEvaluator
             // Comparison is the lowest precedence level, so parsing starts there and covers the
             // whole expression.
             double result = ParseComparison();
+            // Text left over that no rule reads makes the expression malformed, as a parse error
+            // does.
+            SkipWhitespace();
+            if (_position < _expression.Length)
+                return ExpressionResult.Unresolved(_unresolvedSymbol);
             // An unknown symbol still yields a value of 0 inside the tree, so this flag, not the
             // result, decides resolution.
             if (_hasUnresolved)

@@ -13,7 +13,7 @@ public readonly struct ExpressionResult
     public string? UnresolvedSymbol { get; init; }
     
     /// <summary>Float value (for floating point operations).</summary>
-    public double FloatValue { init => _floatValue = value; }
+    public double FloatValue { get => _floatValue; init => _floatValue = value; }
     
     /// <summary>
     /// Converting a long to double loses precision above 2^53, so FloatValue can differ from Value

@@ -86,8 +86,11 @@ public sealed class Lexer
         // Newlines
         if (c == '\n')
         {
+            // The token is made before Advance moves the line counter on, so it keeps the line it
+            // ends.
+            var endOfLine = MakeToken(TokenType.EndOfLine, "\n");
             Advance();
-            return MakeToken(TokenType.EndOfLine, "\n");
+            return endOfLine;
         }
 
         // Comments
@@ -114,9 +117,9 @@ public sealed class Lexer
         // Binary number: %10101010
         if (c == '%')
         {
-            // A '%' is read as a binary number only before a digit; otherwise it is the Percent
-            // token.
-            if (char.IsDigit(Peek()) || Peek() == '0' || Peek() == '1')
+            // A '%' is read as a binary number only before a binary digit; otherwise it is the
+            // Percent token.
+            if (Peek() == '0' || Peek() == '1')
             {
                 Advance();
                 return ScanBinaryNumber();
@@ -265,7 +268,9 @@ public sealed class Lexer
         if (text.Length == 0)
             return new Token(TokenType.Invalid, "$", _line, _tokenStartColumn);
 
-        // More than 16 hex digits makes Convert throw, since no length check is made.
+        // More than 16 hex digits do not fit a long.
+        if (text.Length > 16)
+            return new Token(TokenType.Invalid, "$" + text, _line, _tokenStartColumn);
         long value = Convert.ToInt64(text, 16);
         return new Token(TokenType.Number, "$" + text, _line, _tokenStartColumn, value);
     }

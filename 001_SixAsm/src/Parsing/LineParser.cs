@@ -195,8 +195,10 @@ public sealed class LineParser
         else if (Check(TokenType.Identifier) && Current.Column == 1 && !IsMnemonic(Current.Text))
         {
             // At column 1, an identifier that's not a mnemonic is a label,
-            // unless it is a directive followed by its operands
-            if (Peek().IsEndOfLine || Peek().Type == TokenType.Comment || Peek().Type == TokenType.Identifier ||
+            // unless it is a directive followed by its operands; a directive name followed by an
+            // instruction or a dot name ("data .byte 1") is still a label
+            if (Peek().IsEndOfLine || Peek().Type == TokenType.Comment ||
+                (Peek().Type == TokenType.Identifier && (IsMnemonic(Peek().Text) || Peek().Text.StartsWith('.') || IsDirective(Peek().Text))) ||
                 !IsDirective(Current.Text))
             {
                 line.Label = Advance().Text;
@@ -434,7 +436,8 @@ public sealed class LineParser
             };
         }
 
-        return new OperandResult { Mode = AddressingMode.Unknown };
+        // No indirect suffix: the leading parentheses only group an expression, as in "(2+3)*2".
+        return ParseDirectOperand(raw, symbolLookup);
     }
 
     private static OperandResult ParseLongIndirectOperand(string raw, Func<string, long?> symbolLookup)
