@@ -16,6 +16,14 @@ public class MacroTests
     }
 
     [Fact]
+    public void NamedArgumentsAreInsertedAsWritten()
+    {
+        var hex = Asm.Hex("* = $1000\n.macro ld val\n        lda #val\n.endm\n.macro pair a, b\n        .byte a, b\n.endm\nb = 7\n        ld $00\n        pair b, 5\n");
+
+        Assert.Equal("A9 00 07 05", hex);
+    }
+
+    [Fact]
     public void IndexedArgumentsAndLocalLabelsPerInvocation()
     {
         var source = "* = $1000\ndelay MACRO\n        ldx #\\1\n\\loop   dex\n        bne \\loop\n        lda #{2}\n        ldy #\\0\n        ENDM\n" +

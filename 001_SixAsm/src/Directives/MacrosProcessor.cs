@@ -60,17 +60,19 @@ public sealed class MacroDefinition
 			}
 
 			// Parameter name substitution (case-insensitive)
-			for (int i = 0; i < arguments.Count && i < Parameters.Count; i++)
+			// Only parameters with a matching argument are replaced. Extra parameters stay as
+			// written, and extra arguments are reachable only by index.
+			var named = Enumerable.Range(0, Math.Min(arguments.Count, Parameters.Count))
+				.Where(i => !string.IsNullOrEmpty(Parameters[i])).ToList();
+			if (named.Count > 0)
 			{
-				// Only parameters with a matching argument are replaced. Extra parameters stay as
-				// written, and extra arguments are reachable only by index.
-				if (!string.IsNullOrEmpty(Parameters[i]))
-				{
-					// The parameter name is escaped and matched on word boundaries with case
-					// ignored. A parameter "val" therefore replaces "VAL" but not "value".
-					expanded = Regex.Replace(expanded, @"\b" + Regex.Escape(Parameters[i]) + @"\b",
-						arguments[i], RegexOptions.IgnoreCase);
-				}
+				// The parameter names are escaped and matched on word boundaries with case ignored,
+				// so a parameter "val" replaces "VAL" but not "value". All names are replaced in one
+				// pass, and each argument is inserted as written: an argument that reads like another
+				// parameter's name, or holds "$0", is not replaced again.
+				expanded = Regex.Replace(expanded, @"\b(?:" + string.Join("|", named.Select(i => Regex.Escape(Parameters[i]))) + @")\b",
+					m => arguments[named.First(i => Parameters[i].Equals(m.Value, StringComparison.OrdinalIgnoreCase))],
+					RegexOptions.IgnoreCase);
 			}
 
 			// Invocation-counter label generation: .# becomes .<N>
