@@ -57,6 +57,19 @@ public class CliTests
     }
 
     [Fact]
+    public void IntelHexRecordEndsAtA64KBoundary()
+    {
+        using var cli = new CliRun();
+        var source = cli.Write("top.asm", "* = $fff8\n        .fill 20, 1\n");
+
+        Assert.Equal(0, cli.Run("-q", "-f", "hex", source).Code);
+
+        var records = File.ReadAllLines(cli.PathOf("top.hex"));
+        Assert.Equal([":08FFF800", ":02000004", ":0C000000", ":00000001"], records.Select(r => r[..9]));
+        Assert.Equal(":020000040001F9", records[1]);
+    }
+
+    [Fact]
     public void WritesSRecordsWithChecksums()
     {
         using var cli = new CliRun();

@@ -46,8 +46,9 @@ namespace SixAsm.Output
                     WriteExtendedAddress(sw, highWord);
                 }
 
-                // Calculate bytes for this record (max 16 bytes)
-                int bytesInRecord = System.Math.Min(16, data.Length - offset);
+                // Calculate bytes for this record (max 16 bytes); a record ends at a 64K boundary, so
+                // the bytes after it start a new record in the next segment.
+                int bytesInRecord = System.Math.Min(System.Math.Min(16, data.Length - offset), 0x10000 - (address & 0xFFFF));
                 // Only the low 16 bits fit in a data record; the high word comes from the last
                 // type 04 record.
                 WriteDataRecord(sw, address & 0xFFFF, data, offset, bytesInRecord);
