@@ -488,7 +488,7 @@ public sealed class Assembler
         return _options.Processor.ToUpperInvariant() switch
         {
             "6502" => _options.AllowIllegalOpcodes ? Cpu6502Illegal.Instance : Cpu6502.Instance,
-            "6510" => Cpu6502.Instance, // 6510 is 6502 + I/O port
+            "6510" => _options.AllowIllegalOpcodes ? Cpu6502Illegal.Instance : Cpu6502.Instance, // 6510 is 6502 + I/O port
             _ => Cpu6502.Instance
         };
     }
@@ -679,7 +679,8 @@ public sealed class Assembler
             StartAddress = _segments.Count > 0 ? _segments.Min(s => s.StartAddress) : 0,
             EndAddress = _segments.Count > 0 ? _segments.Max(s => s.EndAddress) : 0,
             Symbols = _symbols,
-            PassCount = _pass,
+            // A run that never stabilizes leaves the counter one past the last pass.
+            PassCount = Math.Min(_pass, _options.MaxPasses),
             MemoryRanges = ranges,
             Listing = _listing.ToList(),
             ViceCommands = _viceCommands.ToList()
@@ -1185,9 +1186,11 @@ public sealed class Assembler
             _currentLine = i;
             _lineStartPc = _pc;
             _lastInstructionCycles = null;
+            _includedThisLine = false;
             AssembleLine(lines[i], i + 1);
-            // Record listing entry for each line in the included file
-            byte[] inclLineBytes = CollectBytesEmitted(_lineStartPc, _pc);
+            // Record listing entry for each line in the included file; a nested include line
+            // leaves its bytes to the nested file's own entries.
+            byte[] inclLineBytes = _includedThisLine ? Array.Empty<byte>() : CollectBytesEmitted(_lineStartPc, _pc);
             _listing.Add(new ListingEntry
             {
                 LineNumber = i + 1,
@@ -1200,8 +1203,9 @@ public sealed class Assembler
             if (_errors.HasFatalError || _stopAssembly) break;
         }
 
-        // Restore state; the .include row itself carries no cycles of the included lines.
+        // Restore state; the .include row itself carries no cycles or bytes of the included lines.
         _lastInstructionCycles = null;
+        _includedThisLine = true;
         _activeIncludes.Remove(fullPath);
         _includeStack.Pop();
         _currentFile = savedFile;
