@@ -19,28 +19,29 @@ public sealed class PeepholeAnalyzer
 
         // Entries with no bytes, such as labels or comments, decode to null and are skipped as
         // gaps between instructions.
-        var decoded = new (ListingEntry Entry, OpcodeInfo? Info)[entries.Count];
+        var decoded = new (ListingEntry Entry, OpcodeInfo? Info, bool Labelled)[entries.Count];
         for (int i = 0; i < entries.Count; i++)
         {
             // Only the first byte is decoded; operand bytes are read later by SameOperand against
-            // the decoded size.
-            decoded[i] = (entries[i], entries[i].Bytes.Length > 0 ? _opcodes.Decode(entries[i].Bytes[0]) : null);
+            // the decoded size. Whether the line defines a label is read once here too.
+            decoded[i] = (entries[i], entries[i].Bytes.Length > 0 ? _opcodes.Decode(entries[i].Bytes[0]) : null,
+                HasLabel(entries[i]));
         }
 
         for (int i = 0; i < decoded.Length; i++)
         {
-            var (entry, info) = decoded[i];
+            var (entry, info, _) = decoded[i];
             if (info == null) continue;
 
             // Pairs each instruction with the next decoded one, skipping byte-less entries such as
             // comments. A label, on its own line or on the second instruction, ends the pair:
             // code that branches to it does not come through the first instruction.
             int j = i + 1;
-            while (j < decoded.Length && decoded[j].Info == null && !HasLabel(decoded[j].Entry)) j++;
+            while (j < decoded.Length && decoded[j].Info == null && !decoded[j].Labelled) j++;
             if (j >= decoded.Length) continue;
 
-            var (entry2, info2) = decoded[j];
-            if (info2 == null || HasLabel(entry2)) continue;
+            var (entry2, info2, labelled2) = decoded[j];
+            if (info2 == null || labelled2) continue;
 
             CheckIllegalSubstitution(suggestions, entry, info, entry2, info2);
             CheckRedundantLoadStore(suggestions, entry, info, entry2, info2);
@@ -262,9 +263,9 @@ public sealed class PeepholeAnalyzer
     }
 
     private void CheckRedundantLoadWithGap(List<OptSuggestion> suggestions,
-        (ListingEntry Entry, OpcodeInfo? Info)[] decoded, int firstIdx)
+        (ListingEntry Entry, OpcodeInfo? Info, bool Labelled)[] decoded, int firstIdx)
     {
-        var (e1, i1) = decoded[firstIdx];
+        var (e1, i1, _) = decoded[firstIdx];
         // i1 is non-null because Analyze skips null entries before calling; only immediate loads
         // are tracked, since a memory operand could change in between.
         if (i1!.Mode != AddressingMode.Immediate8) return;
@@ -282,9 +283,9 @@ public sealed class PeepholeAnalyzer
         // fewer than eight instructions may be examined.
         for (int j = firstIdx + 1; j < decoded.Length && j <= firstIdx + 8; j++)
         {
-            var (_, i2) = decoded[j];
+            var (_, i2, labelled) = decoded[j];
             // A label ends the scan as a branch does: code that jumps to it may not hold the value.
-            if (HasLabel(decoded[j].Entry)) break;
+            if (labelled) break;
             if (i2 == null) continue;
 
             // Any jump, call, return or branch ends the scan, since code reached from elsewhere
@@ -294,7 +295,7 @@ public sealed class PeepholeAnalyzer
 
             if (ModifiesRegister(i2, reg))
             {
-                var (e2, _) = decoded[j];
+                var (e2, _, _) = decoded[j];
                 if (i2.Mnemonic == i1.Mnemonic && i2.Mode == AddressingMode.Immediate8 &&
                     SameOperand(e1, i1, e2, i2))
                 {
