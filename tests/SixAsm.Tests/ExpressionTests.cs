@@ -20,6 +20,10 @@ public class ExpressionTests
 
         Assert.True(evaluator.Evaluate(" 1 + 2 ").IsResolved);
         Assert.False(evaluator.Evaluate("1 2").IsResolved);
+        // No later pass resolves a malformed expression, so the instruction, the data directive and
+        // the list element report it instead of taking 0.
+        Assert.Equal("Invalid expression: #1 2\nInvalid expression: 1+\nInvalid expression: 3 4",
+            Asm.Errors("        lda #1 2\n        .byte 1+\n.var l = List().add(3 4)\n"));
     }
 
     [Fact]

@@ -123,7 +123,18 @@ public sealed class Assembler
         // The lookbehind requires a word character right before '[', so only a name[expr] suffix
         // is rewritten. A bracket at the start of an operand is left alone.
         return System.Text.RegularExpressions.Regex.Replace(val, @"(?<=[A-Za-z0-9_])\[([^\]]+)\]",
-            m => "." + new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol).Evaluate(m.Groups[1].Value)!.Value);
+            m => "." + ReportMalformed(new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol).Evaluate(m.Groups[1].Value), m.Groups[1].Value).Value);
+    }
+
+    /// <summary>
+    /// Reports an expression that is unresolved with no symbol to wait for: it is malformed, and
+    /// no later pass mends it. The result is returned unchanged.
+    /// </summary>
+    internal SixAsm.Parsing.ExpressionResult ReportMalformed(SixAsm.Parsing.ExpressionResult result, string expr)
+    {
+        if (!result.IsResolved && result.UnresolvedSymbol == null)
+            ReportError(ErrorCode.SyntaxError, "Invalid expression: " + expr.Trim());
+        return result;
     }
 
     /// <summary>Unbalanced '(' depth ignoring quotes/comments — keeps
@@ -149,7 +160,7 @@ public sealed class Assembler
     private long EvalScriptValue(string s)
     {
         var resolvedEv = new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol);
-        return resolvedEv.Evaluate(ResolveListAccessors(s.Trim()))!.Value;
+        return ReportMalformed(resolvedEv.Evaluate(ResolveListAccessors(s.Trim())), s).Value;
     }
 
     /// <summary>Split on a delimiter at paren/bracket/quote depth 0.</summary>
@@ -307,7 +318,7 @@ public sealed class Assembler
     private long EvalListIndex(string s)
     {
         var resolvedEv = new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol);
-        return resolvedEv.Evaluate(ResolveListAccessors(s.Trim()))!.Value;
+        return ReportMalformed(resolvedEv.Evaluate(ResolveListAccessors(s.Trim())), s).Value;
     }
 
     internal void ProcessLoHiFill(string rawOperand, int line)
@@ -1494,6 +1505,9 @@ public sealed class Assembler
 
         var parsedOperand = LineParser.ParseOperand(operand ?? "", LookupSymbol);
         AddressingMode mode = parsedOperand.Mode;
+        // Unresolved with no symbol to wait for, the operand is malformed; no later pass mends it.
+        if (parsedOperand.IsUnresolved && parsedOperand.SymbolName == null)
+            ReportError(ErrorCode.SyntaxError, "Invalid expression: " + operand!.Trim(), line);
 
         // .optimization off: don't narrow to zero page.
         if (!_options.OptimizationEnabled && !parsedOperand.ForcedZeroPage)

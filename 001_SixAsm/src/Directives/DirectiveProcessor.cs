@@ -1554,8 +1554,8 @@ public sealed class DirectiveProcessor
     }
 
     /// <summary>
-    /// Evaluates an expression operand to a numeric value, or null if it cannot yet be
-    /// resolved (a forward reference).
+    /// Evaluates an expression operand to a numeric value, or null if it cannot be resolved: a
+    /// forward reference, or a malformed expression, which is reported.
     /// </summary>
     private long? EvaluateExpression(string expr)
     {
@@ -1564,9 +1564,10 @@ public sealed class DirectiveProcessor
         // Symbol lookups go through the assembler, so results follow the current pass's symbol
         // table.
         var resolver = new ExpressionEvaluator(_assembler.LookupSymbol);
-        ExpressionResult result = resolver.Evaluate(expr);
-        // A null result means the expression is not resolved yet. Callers choose their own
-        // fallback, such as zero bytes or a default.
+        // A malformed expression is reported; a forward reference is not.
+        ExpressionResult result = _assembler.ReportMalformed(resolver.Evaluate(expr), expr);
+        // A null result means the expression is not resolved yet or is malformed. Callers choose
+        // their own fallback, such as zero bytes or a default.
         return result.IsResolved ? result.Value : (long?)null;
     }
 

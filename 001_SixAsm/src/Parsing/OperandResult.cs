@@ -17,9 +17,10 @@ public sealed class OperandResult
     public AddressingMode Mode { get; init; }
     public long Value { get; init; }
     /// <summary>
-    /// Write-only: the name is stored, but nothing in this class reads it back.
+    /// The first symbol that left the operand unresolved; null on an unresolved operand means the
+    /// expression itself is malformed.
     /// </summary>
-    public string? SymbolName { init => _symbolName = value; }
+    public string? SymbolName { get => _symbolName; init => _symbolName = value; }
     public bool IsUnresolved { get; init; }
     public bool ForcedZeroPage { get; init; }
     public bool ForcedAbsolute { get; init; }
