@@ -184,9 +184,9 @@ internal static class Program
                     ? (SixAsm.Instructions.IInstructionSet)SixAsm.Instructions.Cpu6502Illegal.Instance
                     : SixAsm.Instructions.Cpu6502.Instance;
 
-                var optimizer = new SixAsm.Analysis.PeepholeAnalyzer(instructionSet);
+                var analyzer = new SixAsm.Analysis.PeepholeAnalyzer(instructionSet);
                 // Analysis runs on the finished listing, so it never changes the assembled output.
-                var suggestions = optimizer.Analyze(result.Listing);
+                var suggestions = analyzer.Analyze(result.Listing);
 
                 if (suggestions.Count > 0)
                 {
@@ -739,7 +739,7 @@ internal static class Program
             bool isEndCycles = IsEndCyclesDirective(entry.SourceText);
 
             // Format the cycle count column
-            string hexLine = "";
+            string cyclesColumn = "";
             // With no cycle data anywhere in the listing, the column is left out entirely, to
             // match the header chosen above.
             if (hasCycles)
@@ -749,13 +749,13 @@ internal static class Program
                 if (entry.Cycles.HasValue && inCyclesBlock)
                 {
                     blockCycleCount += entry.Cycles.Value;
-                    hexLine = $"  {entry.Cycles.Value,3}";
+                    cyclesColumn = $"  {entry.Cycles.Value,3}";
                 }
                 else
                 {
                     // Five spaces keep the source column aligned with rows that print a two-space
                     // gap plus a three-wide count.
-                    hexLine = "     ";
+                    cyclesColumn = "     ";
                 }
             }
 
@@ -766,7 +766,7 @@ internal static class Program
                 var first8 = entry.Bytes.Take(8).ToArray();
                 var hex = string.Join(" ", first8.Select(b => b.ToString("X2")));
 
-                writer.WriteLine($" {entry.LineNumber,5}  {entry.Address:X4}:  {hex,-26}{hexLine}  {entry.SourceText}");
+                writer.WriteLine($" {entry.LineNumber,5}  {entry.Address:X4}:  {hex,-26}{cyclesColumn}  {entry.SourceText}");
 
                 // Wrap remaining bytes onto continuation lines (8 per line)
                 var remaining = entry.Bytes.AsSpan(first8.Length);
@@ -787,7 +787,7 @@ internal static class Program
             }
             else
             {
-                writer.WriteLine($" {entry.LineNumber,5}                                  {hexLine}  {entry.SourceText}");
+                writer.WriteLine($" {entry.LineNumber,5}                                  {cyclesColumn}  {entry.SourceText}");
             }
 
             // After an .ENDCYCLES directive, write the block total line
@@ -795,19 +795,19 @@ internal static class Program
             {
                 // The padding width follows the header layout, which is wider when the cycle
                 // column is present.
-                var label = hasCycles ? "                                        " : "                                   ";
+                var indent = hasCycles ? "                                        " : "                                   ";
 
                 if (rasterBudget.HasValue)
                 {
                     // Example: a budget of 63 with 70 counted cycles gives -7, printed as "7
                     // OVER"; 50 counted cycles prints "13 free".
-                    var remaining2 = rasterBudget.Value - blockCycleCount;
-                    var remainText = remaining2 >= 0 ? $"{remaining2} free" : $"{-remaining2} OVER";
-                    writer.WriteLine($"{label}  ;>>> {blockCycleCount}/{rasterBudget.Value} cycles ({remainText})");
+                    var cyclesLeft = rasterBudget.Value - blockCycleCount;
+                    var remainText = cyclesLeft >= 0 ? $"{cyclesLeft} free" : $"{-cyclesLeft} OVER";
+                    writer.WriteLine($"{indent}  ;>>> {blockCycleCount}/{rasterBudget.Value} cycles ({remainText})");
                 }
                 else
                 {
-                    writer.WriteLine($"{label}  ;>>> {blockCycleCount} cycles");
+                    writer.WriteLine($"{indent}  ;>>> {blockCycleCount} cycles");
                 }
 
                 inCyclesBlock = false;

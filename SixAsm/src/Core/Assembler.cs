@@ -103,7 +103,7 @@ public sealed class Assembler
     /// <summary>Brace scope: a .for_each / while / if / macro body owns its symbols,
     /// so defines made inside it go to the innermost scope and are discarded when the body
     /// ends.</summary>
-    internal void OpenBraceScope(int synthAnon)
+    internal void OpenBraceScope(int line)
     {
         // A preceding "label:" at the current PC owns the scope; otherwise
         // the scope is anonymous, numbered by the enclosing block's counter, since replayed
@@ -114,7 +114,7 @@ public sealed class Assembler
         _symbols.EnterBraceScope(owner);
         _anonStack.Add(0);
     }
-    internal void CloseBraceScope(int synthAnon) { _symbols.ExitBraceScope(); if (_anonStack.Count > 1) _anonStack.RemoveAt(_anonStack.Count - 1); }
+    internal void CloseBraceScope(int line) { _symbols.ExitBraceScope(); if (_anonStack.Count > 1) _anonStack.RemoveAt(_anonStack.Count - 1); }
 
     /// <summary>Resolve [i] suffixes — called from directive args which bypass EvaluateExpression.</summary>
     internal string ResolveIndexedRefs(string val)
@@ -1622,8 +1622,8 @@ public sealed class Assembler
         if (opcode == null) return;
 
         // Record base cycle count
-        var bCycles = instr.GetCycles(AddressingMode.Relative);
-        if (bCycles.HasValue) RecordCycles(bCycles.Value);
+        var cycles = instr.GetCycles(AddressingMode.Relative);
+        if (cycles.HasValue) RecordCycles(cycles.Value);
 
         Emit(opcode.Value);
 

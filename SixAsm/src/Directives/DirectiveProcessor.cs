@@ -127,12 +127,12 @@ public sealed class DirectiveProcessor
     /// <summary>
     /// Initializes a new instance of <see cref="DirectiveProcessor"/>.
     /// </summary>
-    /// <param name="e">The assembler instance.</param>
-    /// <param name="m">The macro processor instance.</param>
-    public DirectiveProcessor(SixAsm.Core.Assembler e, MacroProcessor m)
+    /// <param name="assembler">The assembler instance.</param>
+    /// <param name="macros">The macro processor instance.</param>
+    public DirectiveProcessor(SixAsm.Core.Assembler assembler, MacroProcessor macros)
     {
-        _assembler = e;
-        _macros = m;
+        _assembler = assembler;
+        _macros = macros;
         _handlers = new(StringComparer.OrdinalIgnoreCase)
         {
             // ca65 directives
@@ -266,35 +266,35 @@ public sealed class DirectiveProcessor
     }
 
     /// <summary>
-    /// Returns <see langword="true"/> if <paramref name="e"/> is a directive name.
+    /// Returns <see langword="true"/> if <paramref name="name"/> is a directive name.
     /// </summary>
-    /// <param name="e">The name to check.</param>
-    public bool IsDirective(string e) => _directiveNames.Contains(e) || _handlers.ContainsKey(e);
+    /// <param name="name">The name to check.</param>
+    public bool IsDirective(string name) => _directiveNames.Contains(name) || _handlers.ContainsKey(name);
 
     /// <summary>
     /// Processes the given directive.
     /// </summary>
-    /// <param name="e">The directive name.</param>
-    /// <param name="m">The directive operand.</param>
-    /// <param name="s">The source line number.</param>
-    public void Process(string e, string m, int s)
+    /// <param name="name">The directive name.</param>
+    /// <param name="operand">The directive operand.</param>
+    /// <param name="line">The source line number.</param>
+    public void Process(string name, string operand, int line)
     {
         // Handlers are checked before the name set, so names like MAC, END and LOHIFILL that only
         // have a handler still work.
-        if (_handlers.TryGetValue(e, out Action<string, int>? t))
+        if (_handlers.TryGetValue(name, out Action<string, int>? handler))
         {
-            t(m, s);
+            handler(operand, line);
             return;
         }
 
         // A name in the set without a handler gives a warning, not an error, so assembly goes on.
-        if (_directiveNames.Contains(e))
+        if (_directiveNames.Contains(name))
         {
-            _assembler.ReportWarning(ErrorCode.UnknownDirective, "Directive " + e + " not yet implemented", s);
+            _assembler.ReportWarning(ErrorCode.UnknownDirective, "Directive " + name + " not yet implemented", line);
             return;
         }
 
-        _assembler.ReportError(ErrorCode.UnknownDirective, "Unknown directive: " + e, s);
+        _assembler.ReportError(ErrorCode.UnknownDirective, "Unknown directive: " + name, line);
     }
 
     private void ProcessOrg(string operand, int line)
@@ -1334,15 +1334,15 @@ public sealed class DirectiveProcessor
                 _assembler.ReportError(ErrorCode.SyntaxError, "Unterminated string in INCBIN", line);
                 return;
             }
-            string rest_after = filename[(endQuote + 1)..].Trim();
+            string rest = filename[(endQuote + 1)..].Trim();
             filename = filename.Substring(1, endQuote - 1);
 
             // Check for offset and length parameters
-            if (rest_after.StartsWith(','))
+            if (rest.StartsWith(','))
             {
                 // Offset and length are split on plain commas. Commas inside parentheses are not
                 // kept together here.
-                var parts = rest_after[1..].Split(',');
+                var parts = rest[1..].Split(',');
                 if (parts.Length >= 1 && !string.IsNullOrWhiteSpace(parts[0]))
                 {
                     var offsetVal = EvaluateExpression(parts[0].Trim());
@@ -1531,8 +1531,8 @@ public sealed class DirectiveProcessor
                 // passed through unsplit.
                 var tokens = operand.Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
                 string name = tokens[0];
-                string? parms = tokens.Length > 1 ? tokens[1] : null;
-                _macros.BeginMacroDefinition(name, parms, null, line);
+                string? parameters = tokens.Length > 1 ? tokens[1] : null;
+                _macros.BeginMacroDefinition(name, parameters, null, line);
             }
             else
             {

@@ -38,10 +38,10 @@ namespace SixAsm.Output
                 int highWord = (address >> 16) & 0xFFFF;
                 // This compares the high word of the current address with that of the byte just
                 // before it.
-                int nextHighWord = ((startAddress + offset - 1) >> 16) & 0xFFFF;
+                int previousHighWord = ((startAddress + offset - 1) >> 16) & 0xFFFF;
 
                 // A new type 04 record is written only when a record starts in a new 64K segment.
-                if (offset > 0 && highWord != nextHighWord)
+                if (offset > 0 && highWord != previousHighWord)
                 {
                     WriteExtendedAddress(sw, highWord);
                 }

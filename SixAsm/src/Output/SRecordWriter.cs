@@ -29,13 +29,13 @@ namespace SixAsm.Output
             int address = startAddress;
             // If the last byte passes $FFFF, every record uses the 24-bit S2/S8 forms so the whole
             // file has one address width.
-            bool use32Bit = startAddress + data.Length - 1 > 0xFFFF;
+            bool use24Bit = startAddress + data.Length - 1 > 0xFFFF;
 
             while (offset < data.Length)
             {
                 int bytesInRecord = System.Math.Min(16, data.Length - offset);
 
-                if (use32Bit)
+                if (use24Bit)
                 {
                     WriteS2Record(sw, address, data, offset, bytesInRecord);
                 }
@@ -49,7 +49,7 @@ namespace SixAsm.Output
             }
 
             // Terminating record
-            if (use32Bit)
+            if (use24Bit)
             {
                 WriteS8Record(sw, startAddress);
             }
