@@ -36,11 +36,11 @@ public sealed class Assembler
     // — feeds the source-interleaved listing for timing diffs against VICE.
     private int? _lastInstructionCycles;
     // Running cycle total of the block currently being counted (reset by
-    // #cycles_on, including #raster_budget mid-frame).
+    // .cycles, including .rasterbudget mid-frame).
     private int _cycleBlockTotal;
-    // #raster_budget N — when set, every #cycles_off additionally reports the
+    // .rasterbudget N — when set, every .endcycles additionally reports the
     // cycles left until raster line N (handler lands at cycle 0 on that
-    // line), relative to the open #cycles_on block, and warns if the frame
+    // line), relative to the open .cycles block, and warns if the frame
     // overruns the line.
     private int? _rasterBudget;
     private readonly List<ViceDebugCommand> _viceCommands = new();
@@ -94,13 +94,13 @@ public sealed class Assembler
 
     internal void SetVirtualMode(bool enabled) => _virtualMode = enabled;
 
-    /// <summary>Label from a "label: .equ value" construct; StatementExecutor reads and clears it.</summary>
+    /// <summary>Label from a "label: .equ value" construct; the directive processor reads and clears it.</summary>
     internal string? PendingEquLabel { get; set; }
 
     /// <summary>The file whose line is being assembled ("" for source text).</summary>
     internal string CurrentFile => _currentFile;
 
-    /// <summary>Brace scope: a .for_each / while / if / macro body owns its symbols,
+    /// <summary>Brace scope: a .for / while / if / macro body owns its symbols,
     /// so defines made inside it go to the innermost scope and are discarded when the body
     /// ends.</summary>
     internal void OpenBraceScope(int line)
@@ -479,16 +479,16 @@ public sealed class Assembler
     }
 
     /// <summary>
-    /// Current assembly pass (1 or 2).
+    /// Current assembly pass, from 1 up to MaxPasses.
     /// </summary>
     public int Pass => _pass;
 
     /// <summary>
-    /// True when assembly is enabled (not inside a false .if block or after .notasm).
+    /// True when assembly is enabled (not inside a false .if block).
     /// </summary>
     public bool AssemblyEnabled => _assemblyEnabled && !_ifStack.Contains(false);
 
-    /// <summary>Stop assembly — called by .stopasm. Entry is optional for library mode.</summary>
+    /// <summary>Stop assembly — called by END, !EOF and !SERIOUS. Entry is optional for library mode.</summary>
     internal void StopAssembly(int? entry = null) { _stopAssembly = true; _entryPoint = entry; }
 
     /// <summary>
@@ -617,8 +617,8 @@ public sealed class Assembler
                     Cycles = _lastInstructionCycles
                 });
 
-                // A fatal error or .stopasm ends the pass early. The stabilization check below
-                // still runs.
+                // A fatal error or END, !EOF or !SERIOUS ends the pass early. The stabilization check
+                // below still runs.
                 if (_errors.HasFatalError || _stopAssembly) break;
             }
 
@@ -1089,12 +1089,12 @@ public sealed class Assembler
     }
 
     /// <summary>
-    /// Stop expanding the current macro (.exit_macro).
+    /// Stop expanding the current macro (.exitm).
     /// </summary>
     internal void ExitMacro() => _exitMacro = true;
 
     /// <summary>
-    /// Expand a macro body inline, line by line, so .exit_macro can stop it.
+    /// Expand a macro body inline, line by line, so .exitm can stop it.
     /// </summary>
     private void ExpandMacro(string name, string? operands, int line)
     {
@@ -1112,7 +1112,7 @@ public sealed class Assembler
             // The if-depth is recorded so that .if blocks left open by the macro body are popped
             // afterwards, and cannot leak into the caller's lines.
             int ifDepth = _ifStack.Count;
-            // Execute macro lines individually so .exit_macro can stop the expansion
+            // Execute macro lines individually so .exitm can stop the expansion
             try
             {
                 foreach (var macroLine in body)
@@ -1127,7 +1127,7 @@ public sealed class Assembler
             {
                 _macros.EndExpansion();
             }
-            // The flag is reset so that .exit_macro only stops this expansion. A caller that is
+            // The flag is reset so that .exitm only stops this expansion. A caller that is
             // itself a macro keeps running.
             _exitMacro = false;
 
@@ -1253,7 +1253,7 @@ public sealed class Assembler
         return null;
     }
 
-    /// <summary>Add an include search path directory (from .include_dir / .setincludepath_dir / .incdir).</summary>
+    /// <summary>Add an include search path directory (from .incdir).</summary>
     internal void AddIncludePath(string dir)
     {
         // A relative include directory is resolved against the main source's directory. Duplicates
@@ -1267,28 +1267,28 @@ public sealed class Assembler
 
     /// <summary>
     /// Enable or disable cycle counting of emitted code (driven by
-    /// #cycles_on / #cycles_off). While enabled, every emitted instruction's
+    /// .cycles / .endcycles). While enabled, every emitted instruction's
     /// base cycle count is recorded.
     /// </summary>
     internal void SetCycleCounting(bool enabled)
     {
         _cycleCountingActive = enabled;
-        // #cycles_on (re)starts the block's running total.
+        // .cycles (re)starts the block's running total.
         if (enabled) _cycleBlockTotal = 0;
     }
 
-    /// <summary>True while between #cycles_on and #cycles_off.</summary>
+    /// <summary>True while between .cycles and .endcycles.</summary>
     internal bool CycleCountingActive => _cycleCountingActive;
 
     /// <summary>
-    /// #raster_budget N — set (or clear with null) the raster-line budget
-    /// reported at every #cycles_off.
+    /// .rasterbudget N — set (or clear with null) the raster-line budget
+    /// reported at every .endcycles.
     /// </summary>
     internal void SetRasterBudget(int? line) => _rasterBudget = line;
 
     internal int? RasterBudget => _rasterBudget;
 
-    /// <summary>Cycles counted so far by the current #cycles_on block.</summary>
+    /// <summary>Cycles counted so far by the current .cycles block.</summary>
     internal int CycleBlockTotal => _cycleBlockTotal;
 
     /// <summary>
@@ -1398,7 +1398,7 @@ public sealed class Assembler
     {
         if (!_cycleCountingActive) return;
         _lastInstructionCycles = cycles;
-        // Keep the block running total in sync for #raster_budget.
+        // Keep the block running total in sync for .rasterbudget.
         _cycleBlockTotal += cycles;
     }
 
@@ -1509,7 +1509,7 @@ public sealed class Assembler
         if (parsedOperand.IsUnresolved && parsedOperand.SymbolName == null)
             ReportError(ErrorCode.SyntaxError, "Invalid expression: " + operand!.Trim(), line);
 
-        // .optimization off: don't narrow to zero page.
+        // .noopt: don't narrow to zero page.
         if (!_options.OptimizationEnabled && !parsedOperand.ForcedZeroPage)
         {
             if (mode == AddressingMode.ZeroPage &&
@@ -1693,7 +1693,7 @@ public sealed class Assembler
     }
 
     /// <summary>
-    /// Set the active alignment limit (.align_limit).
+    /// Set the active alignment limit (.spritealign and the other block alignments).
     /// When active, every Emit checks if PC exceeds the limit and warns.
     /// </summary>
     internal void SetAlignLimit(string alignment, int sizeBytes, int line)
@@ -1724,7 +1724,7 @@ public sealed class Assembler
     }
 
     /// <summary>
-    /// Set or clear the current 6510 bank-select register (.bank_config).
+    /// Set or clear the current 6510 bank-select register (.bank).
     /// Pass null for bankValue to clear.
     /// </summary>
     internal void SetBankConfig(int? bankValue) => _bankConfig = bankValue;
@@ -1807,7 +1807,7 @@ public sealed class Assembler
         _currentSegment!.Data.Add(b);
         _pc++;
 
-        // Alignment limit enforcement (.align_limit)
+        // Alignment limit enforcement (.spritealign and the other block alignments)
         if (_alignLimitEnd != null && _pc > _alignLimitEnd.Value)
         {
             ReportWarning(ErrorCode.ValueOutOfRange,

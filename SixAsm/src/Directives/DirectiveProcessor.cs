@@ -980,10 +980,10 @@ public sealed class DirectiveProcessor
     // SET — alias for EQU
     private void ProcessSet(string operand, int line) => ProcessEqu(operand, line);
 
-    // !CONST — non-reassignable named constant (error on duplicate definition)
+    // CONST — non-reassignable named constant (error on duplicate definition)
     private void ProcessConst(string operand, int line) => ProcessNamedAssign(operand, line, allowRedef: false);
 
-    // !VAR — reassignable named variable (value can change within the same pass)
+    // VAR — reassignable named variable (value can change within the same pass)
     private void ProcessVar(string operand, int line) => ProcessNamedAssign(operand, line, allowRedef: true);
 
     private void ProcessNamedAssign(string operand, int line, bool allowRedef)
@@ -1020,7 +1020,7 @@ public sealed class DirectiveProcessor
         if (_assembler.TryListAssign(name, expr))
             return;
 
-        // Check for !CONST redefinition
+        // Check for CONST redefinition
         if (!allowRedef)
         {
             var existing = _assembler.Symbols.Lookup(name);

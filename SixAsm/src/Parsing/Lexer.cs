@@ -175,7 +175,7 @@ public sealed class Lexer
     {
         Advance(); // skip opening quote
         var sb = new StringBuilder();
-        // start is just past the opening quote, so the token text at 865 backs up one to include
+        // start is just past the opening quote, so the token text below backs up one to include
         // it.
         int start = _position;
 
