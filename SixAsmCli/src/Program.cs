@@ -122,10 +122,9 @@ internal static class Program
 
             // Write output
             var writer = OutputWriterFactory.Create(cliOptions.OutputFormat);
-            var startAddress = result.StartAddress;
             // The main image is written before any side files, so a failure writing a symbol or
             // listing file still leaves the image on disk and exits with code 1.
-            writer.Write(outputFile, result.Output, startAddress);
+            writer.Write(outputFile, result.Output, result.StartAddress);
 
             // Generate symbol file if requested
             if (cliOptions.GenerateSymbolFile)
@@ -500,11 +499,11 @@ internal static class Program
         if (result.Symbols != null)
         {
             // Labels (code addresses)
-            var allSymbols = result.Symbols.GetAllSymbols().Where(s => s.Type != SixAsm.Symbols.SymbolType.PlatformConstant && s.Type != SixAsm.Symbols.SymbolType.Scope)
+            var allSymbols = result.Symbols.GetAllSymbols().Where(s => s.Type != SymbolType.PlatformConstant && s.Type != SymbolType.Scope)
                 .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            var labels = allSymbols.Where(s => s.Type == SixAsm.Symbols.SymbolType.Label).ToList();
+            var labels = allSymbols.Where(s => s.Type == SymbolType.Label).ToList();
             if (labels.Count > 0)
             {
                 foreach (var label in labels)
@@ -517,7 +516,7 @@ internal static class Program
             }
 
             // Constants / variables
-            var consts = allSymbols.Where(s => s.Type == SixAsm.Symbols.SymbolType.Constant || s.Type == SixAsm.Symbols.SymbolType.Variable).ToList();
+            var consts = allSymbols.Where(s => s.Type == SymbolType.Constant || s.Type == SymbolType.Variable).ToList();
             if (consts.Count > 0)
             {
                 writer.WriteLine();
@@ -591,9 +590,9 @@ internal static class Program
 
         // Label symbols - address names
         var labels = result.Symbols.GetAllSymbols()
-            .Where(s => s.Type == SixAsm.Symbols.SymbolType.Label
-                     || s.Type == SixAsm.Symbols.SymbolType.Constant
-                     || s.Type == SixAsm.Symbols.SymbolType.Variable)
+            .Where(s => s.Type == SymbolType.Label
+                     || s.Type == SymbolType.Constant
+                     || s.Type == SymbolType.Variable)
             .Where(s => !s.IsUnknown)
             .OrderBy(s => s.Value)
             .ToList();
@@ -819,7 +818,7 @@ internal static class Program
         if (result.Symbols != null)
         {
             var allSymbols = result.Symbols.GetAllSymbols()
-                .Where(s => s.Type != SixAsm.Symbols.SymbolType.PlatformConstant && s.Type != SixAsm.Symbols.SymbolType.Scope)
+                .Where(s => s.Type != SymbolType.PlatformConstant && s.Type != SymbolType.Scope)
                 .ToList();
 
             if (allSymbols.Count > 0)
@@ -831,7 +830,7 @@ internal static class Program
 
                 // Labels are sorted by address here, while constants below are sorted by name,
                 // case-insensitively.
-                var labels = allSymbols.Where(s => s.Type == SixAsm.Symbols.SymbolType.Label)
+                var labels = allSymbols.Where(s => s.Type == SymbolType.Label)
                     .OrderBy(s => s.Value)
                     .ToList();
 
@@ -851,7 +850,7 @@ internal static class Program
                     }
                 }
 
-                var consts = allSymbols.Where(s => s.Type == SixAsm.Symbols.SymbolType.Constant || s.Type == SixAsm.Symbols.SymbolType.Variable)
+                var consts = allSymbols.Where(s => s.Type == SymbolType.Constant || s.Type == SymbolType.Variable)
                     .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
@@ -863,7 +862,7 @@ internal static class Program
                     writer.WriteLine($"  {new string('-', 32)} {new string('-', 6)}  {new string('-', 10)}");
                     foreach (var c in consts)
                     {
-                        var typeStr = c.Type == SixAsm.Symbols.SymbolType.Variable ? "variable" : "constant";
+                        var typeStr = c.Type == SymbolType.Variable ? "variable" : "constant";
                         writer.WriteLine($"  {c.Name,-32} ${c.Value:X4}  {typeStr}");
                     }
                 }
@@ -874,13 +873,13 @@ internal static class Program
         if (result.Symbols != null)
         {
             var allSyms = result.Symbols.GetAllSymbols()
-                .Where(s => s.Type != SixAsm.Symbols.SymbolType.PlatformConstant && s.Type != SixAsm.Symbols.SymbolType.Scope)
+                .Where(s => s.Type != SymbolType.PlatformConstant && s.Type != SymbolType.Scope)
                 .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             // A label counts as unreferenced through IsReferenced, while the list below is built
             // from the References collection, so the two come from separate fields.
-            var unreferenced = allSyms.Where(s => !s.IsReferenced && s.Type == SixAsm.Symbols.SymbolType.Label).ToList();
+            var unreferenced = allSyms.Where(s => !s.IsReferenced && s.Type == SymbolType.Label).ToList();
             var referenced = allSyms.Where(s => s.References.Count > 0).ToList();
 
             if (unreferenced.Count > 0 || referenced.Count > 0)

@@ -123,14 +123,14 @@ public sealed class Assembler
         // The lookbehind requires a word character right before '[', so only a name[expr] suffix
         // is rewritten. A bracket at the start of an operand is left alone.
         return System.Text.RegularExpressions.Regex.Replace(val, @"(?<=[A-Za-z0-9_])\[([^\]]+)\]",
-            m => "." + ReportMalformed(new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol).Evaluate(m.Groups[1].Value), m.Groups[1].Value).Value);
+            m => "." + ReportMalformed(new ExpressionEvaluator(LookupSymbol).Evaluate(m.Groups[1].Value), m.Groups[1].Value).Value);
     }
 
     /// <summary>
     /// Reports an expression that is unresolved with no symbol to wait for: it is malformed, and
     /// no later pass mends it. The result is returned unchanged.
     /// </summary>
-    internal SixAsm.Parsing.ExpressionResult ReportMalformed(SixAsm.Parsing.ExpressionResult result, string expr)
+    internal ExpressionResult ReportMalformed(ExpressionResult result, string expr)
     {
         if (!result.IsResolved && result.UnresolvedSymbol == null)
             ReportError(ErrorCode.SyntaxError, "Invalid expression: " + expr.Trim());
@@ -159,8 +159,7 @@ public sealed class Assembler
 
     private long EvalScriptValue(string s)
     {
-        var resolvedEv = new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol);
-        return ReportMalformed(resolvedEv.Evaluate(ResolveListAccessors(s.Trim())), s).Value;
+        return ReportMalformed(new ExpressionEvaluator(LookupSymbol).Evaluate(ResolveListAccessors(s.Trim())), s).Value;
     }
 
     /// <summary>Split on a delimiter at paren/bracket/quote depth 0.</summary>
@@ -317,8 +316,7 @@ public sealed class Assembler
 
     private long EvalListIndex(string s)
     {
-        var resolvedEv = new SixAsm.Parsing.ExpressionEvaluator(LookupSymbol);
-        return ReportMalformed(resolvedEv.Evaluate(ResolveListAccessors(s.Trim())), s).Value;
+        return ReportMalformed(new ExpressionEvaluator(LookupSymbol).Evaluate(ResolveListAccessors(s.Trim())), s).Value;
     }
 
     internal void ProcessLoHiFill(string rawOperand, int line)
@@ -344,7 +342,7 @@ public sealed class Assembler
             {
                 // The loop index is published as the symbol "i" so the expression can refer to it.
                 // It is redefined on every iteration and stays defined after the loop ends.
-                _symbols.Define("i", SixAsm.Symbols.SymbolType.Constant, i, SixAsm.Symbols.SymbolFlags.None, _currentFile, line);
+                _symbols.Define("i", SymbolType.Constant, i, SymbolFlags.None, _currentFile, line);
                 long v = EvalScriptValue(expr);
                 // Emits all low bytes first, then all high bytes, so the .lo table occupies [pc,
                 // pc+count) and the .hi table [pc+count, pc+2*count). Example: count 3 at $1000

@@ -117,7 +117,7 @@ public sealed class DirectiveProcessor
         ["upper"]      = 0x8E, ["uppercase"]  = 0x8E,
     };
 
-    private readonly SixAsm.Core.Assembler _assembler;
+    private readonly Assembler _assembler;
     private readonly Dictionary<string, Action<string, int>> _handlers;
     private readonly MacroProcessor _macros;
     private bool _inStruct;
@@ -129,7 +129,7 @@ public sealed class DirectiveProcessor
     /// </summary>
     /// <param name="assembler">The assembler instance.</param>
     /// <param name="macros">The macro processor instance.</param>
-    public DirectiveProcessor(SixAsm.Core.Assembler assembler, MacroProcessor macros)
+    public DirectiveProcessor(Assembler assembler, MacroProcessor macros)
     {
         _assembler = assembler;
         _macros = macros;
@@ -1568,7 +1568,7 @@ public sealed class DirectiveProcessor
         ExpressionResult result = _assembler.ReportMalformed(resolver.Evaluate(expr), expr);
         // A null result means the expression is not resolved yet or is malformed. Callers choose
         // their own fallback, such as zero bytes or a default.
-        return result.IsResolved ? result.Value : (long?)null;
+        return result.IsResolved ? result.Value : null;
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public sealed class MacroDefinition
 			{
 				// With ten or more arguments, "{1}" cannot match inside "{10}" because of the
 				// closing brace. This brace form is also replaced before the backslash forms.
-				expanded = expanded.Replace(("{" + (i + 1) + "}"), arguments[i]);
+				expanded = expanded.Replace("{" + (i + 1) + "}", arguments[i]);
 			}
 
 			// \N (1-based) argument references

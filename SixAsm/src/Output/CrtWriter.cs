@@ -60,7 +60,7 @@ namespace SixAsm.Output
             header[23] = 0x00;
 
             // EXROM / GAME lines
-            header[24] = (byte)0;
+            header[24] = 0x00;
             // EXROM is always 0 here; GAME is 1 for a single 8K chip and 0 when both ROML and ROMH
             // are present.
             header[25] = (byte)(chipSize <= 8192 ? 1 : 0); // Single chip if <= 8K

@@ -321,7 +321,7 @@ public sealed class ExpressionEvaluator
                 // infinity.
                 if (right != 0) left /= right;
             }
-            else if (Match(".MOD.") || (Current == '%' && !char.IsDigit(Peek()) && char.IsWhiteSpace((Peek(-1)))))
+            else if (Match(".MOD.") || (Current == '%' && !char.IsDigit(Peek()) && char.IsWhiteSpace(Peek(-1))))
             {
                 if (Current == '%') Advance();
                 double right = ParseUnary();
