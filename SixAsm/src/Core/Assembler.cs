@@ -314,10 +314,7 @@ public sealed class Assembler
         return items;
     }
 
-    private long EvalListIndex(string s)
-    {
-        return ReportMalformed(new ExpressionEvaluator(LookupSymbol).Evaluate(ResolveListAccessors(s.Trim())), s).Value;
-    }
+    private long EvalListIndex(string s) => EvalScriptValue(s);
 
     internal void ProcessLoHiFill(string rawOperand, int line)
     {
@@ -496,8 +493,7 @@ public sealed class Assembler
     {
         return _options.Processor.ToUpperInvariant() switch
         {
-            "6502" => _options.AllowIllegalOpcodes ? Cpu6502Illegal.Instance : Cpu6502.Instance,
-            "6510" => _options.AllowIllegalOpcodes ? Cpu6502Illegal.Instance : Cpu6502.Instance, // 6510 is 6502 + I/O port
+            "6502" or "6510" => _options.AllowIllegalOpcodes ? Cpu6502Illegal.Instance : Cpu6502.Instance, // 6510 is 6502 + I/O port
             _ => Cpu6502.Instance
         };
     }
